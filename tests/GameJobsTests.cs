@@ -169,21 +169,14 @@ namespace Lanvatix.Tests
         {
             File.WriteAllText(output + ".request-" + number + ".json", request);
             string reply = output + ".reply-" + number + ".json";
-            Assert.True(SpinWait(() => File.Exists(reply), 30), "no reply to " + request);
+            Assert.True(Programs.Until(() => File.Exists(reply), 30), "no reply to " + request);
             return Programs.Report(reply);
-        }
-
-        static bool SpinWait(System.Func<bool> condition, int seconds)
-        {
-            var deadline = System.DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition()) { if (System.DateTime.UtcNow > deadline) return false; System.Threading.Thread.Sleep(100); }
-            return true;
         }
 
         const string Place = "{\"operation\":\"build\",\"build\":{\"action\":\"place\",\"block\":{\"x\":X,\"y\":0,\"z\":-9,\"kind\":0,\"color\":1,\"rotation\":0}}}";
 
         [Fact]
-        public void HostControlsGuestBuildingSavesLoadsAndSavesBeforeQuitting()
+        public void HostControlsGuestBuildingAutosavesSavesLoadsAndSavesBeforeQuitting()
         {
             var reports = Programs.Folder();
             string hostOut = Path.Combine(reports, "host"), guestOut = Path.Combine(reports, "guest");
@@ -199,6 +192,8 @@ namespace Lanvatix.Tests
             Assert.False((bool)refused["canBuild"]);
             Assert.Contains("disabled", (string)refused["status"]);
             Assert.Single((JArray)Ask(hostOut, 2, Place.Replace("X", "2"))["world"]["blocks"]);
+            string save = Path.Combine(SaveFolder(home), "world-0.json");
+            Assert.True(Programs.Until(() => File.Exists(save) && WorldStore.Load(save).blocks.Count == 1, 35), "no autosave within 30 s");
             Assert.Contains("saved", (string)Ask(hostOut, 3, "{\"operation\":\"save\"}")["status"]);
             Assert.Equal(2, ((JArray)Ask(hostOut, 4, Place.Replace("X", "3"))["world"]["blocks"]).Count);
             Assert.Single((JArray)Ask(hostOut, 5, "{\"operation\":\"load\"}")["world"]["blocks"]);
@@ -206,7 +201,7 @@ namespace Lanvatix.Tests
             Assert.Equal(2, ((JArray)Ask(hostOut, 6, Place.Replace("X", "-2"))["world"]["blocks"]).Count);
             host.Terminate();
             Assert.Equal(0, host.Exit(30));
-            Assert.Equal(2, WorldStore.Load(Path.Combine(SaveFolder(home), "world-0.json")).blocks.Count);
+            Assert.Equal(2, WorldStore.Load(save).blocks.Count);
         }
     }
 }

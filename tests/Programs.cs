@@ -37,7 +37,9 @@ namespace Lanvatix.Tests
 
         public bool Running { get { return !process.HasExited; } }
 
-        public bool WaitFor(Func<bool> condition, int seconds)
+        public bool WaitFor(Func<bool> condition, int seconds) { return Until(condition, seconds); }
+
+        public static bool Until(Func<bool> condition, int seconds)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition()) { if (DateTime.UtcNow > deadline) return false; Thread.Sleep(100); }
