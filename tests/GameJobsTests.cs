@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using Lanvatix;
 using Newtonsoft.Json.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Lanvatix.Tests
@@ -51,6 +52,32 @@ namespace Lanvatix.Tests
             using var lobby = new Programs(Game, Home());
             Assert.False(lobby.WaitFor(() => !lobby.Running, 4), lobby.Output);
             Assert.DoesNotContain("Exception", lobby.Output);
+        }
+
+        [Fact]
+        public void TheLobbyProfileIsTheOneTheNextStartUses()
+        {
+            new GameObject("Lobby").AddComponent<GameSession>().UpdateProfile("  <Ada>  ", 9);
+            var next = new GameObject("Next start").AddComponent<GameApp>();
+            Assert.Equal("Ada", next.Session.PlayerName);
+            Assert.Equal(7, next.Session.AvatarColor);
+        }
+
+        [Fact]
+        public void ARoomOfSixteenRefusesTheSeventeenth()
+        {
+            var reports = Programs.Folder();
+            using var server = Server(Home(), 18220);
+            var holders = Enumerable.Range(0, 16).Select(i => Client(18220, Path.Combine(reports, "hold" + i), "--session-test", "hold", "--run-seconds", "120")).ToList();
+            try
+            {
+                Assert.True(Programs.Until(() => Enumerable.Range(0, 16).All(i => File.Exists(Path.Combine(reports, "hold" + i) + ".ready")), 120), server.Output);
+                string candidate = Path.Combine(reports, "candidate.json");
+                using var late = Client(18220, candidate, "--session-test", "candidate");
+                Passed(late, candidate, 60);
+                Assert.Equal("rejected", (string)Programs.Report(candidate)["outcome"]);
+            }
+            finally { holders.ForEach(h => h.Dispose()); }
         }
 
         [Fact]
