@@ -131,6 +131,9 @@ namespace Lanvatix.Tests
                     }
                     Assert.All(snapshot["events"], e => Assert.True((int)e["id"] > seen));
                     Assert.Single(snapshot["buildings"]);
+                    // A peer that breaks the protocol (binary input) is dropped; the room goes on.
+                    await socket.SendAsync(new ArraySegment<byte>(new byte[] { 1 }), WebSocketMessageType.Binary, true, cancel.Token);
+                    while ((await socket.ReceiveAsync(new ArraySegment<byte>(buffer), cancel.Token)).MessageType != WebSocketMessageType.Close) { }
                 }
 
                 await Ok(Send(http, HttpMethod.Post, "/v1/rooms/" + room + "/leave", Json(new JObject()), token));

@@ -14,7 +14,7 @@ namespace UnityEngine
 {
     public static class StandInPlayer
     {
-        sealed class Invocation { public MonoBehaviour owner; public string name; public MethodInfo method; public double due; public float repeat; public bool done; }
+        sealed class Invocation { public MonoBehaviour owner; public MethodInfo method; public double due; public float repeat; public bool done; }
         sealed class LoopContext : SynchronizationContext
         {
             readonly ConcurrentQueue<(SendOrPostCallback call, object state)> queue = new ConcurrentQueue<(SendOrPostCallback, object)>();
@@ -37,7 +37,6 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> routines = new List<Coroutine>();
         static readonly List<Invocation> invokes = new List<Invocation>();
-        static readonly Dictionary<Type, PropertyInfo> isDone = new Dictionary<Type, PropertyInfo>();
         static LoopContext context;
         static int mainThread;
         static PosixSignalRegistration sigterm;
@@ -47,13 +46,12 @@ namespace UnityEngine
             Time.Begin();
             mainThread = Environment.CurrentManagedThreadId;
             SynchronizationContext.SetSynchronizationContext(context = new LoopContext());
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; Application.RequestQuit(0); };
-            sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; Application.RequestQuit(0); });
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; Application.Quit(0); };
+            sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; Application.Quit(0); });
             var boot = Assembly.GetEntryAssembly().GetTypes()
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>())).Where(x => x.attribute != null)
-                .OrderBy(x => x.attribute.loadType == RuntimeInitializeLoadType.AfterSceneLoad ? 1 : 0).ToList();
-            foreach (var (method, _) in boot)
+                .Where(m => m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() != null).ToList();
+            foreach (var method in boot)
                 try { method.Invoke(null, BindingFlags.DoNotWrapExceptions, null, null, null); } catch (Exception e) { Debug.LogException(e); }
             while (true)
             {
@@ -86,7 +84,7 @@ namespace UnityEngine
             }
             Each(n, t => t.Update);
             RunInvokes();
-            RunRoutines(false);
+            RunRoutines();
             context.Pump();
             Each(n, t => t.LateUpdate);
             for (int i = 0; i < n; i++)
@@ -95,8 +93,8 @@ namespace UnityEngine
                 if (b.type.OnPostRender != null && b.started && Live(b) && b.GetComponent<Camera>() != null) b.Call(b.type.OnPostRender);
                 if (b.type.OnGUI != null && b.started && Live(b)) { Event.current = new Event { type = EventType.Repaint }; b.Call(b.type.OnGUI); }
             }
-            RunRoutines(true);
-            Object.ProcessDestroys(false);
+            foreach (var c in routines) if (c.owner.destroyed || !c.owner.go.activeInHierarchy) c.done = true;
+            Object.ProcessDestroys();
             lock (behaviours) behaviours.RemoveAll(b => b.destroyed);
             routines.RemoveAll(c => c.done);
             invokes.RemoveAll(v => v.done);
@@ -108,27 +106,21 @@ namespace UnityEngine
         static void Shutdown()
         {
             foreach (var b in Object.AllLive<MonoBehaviour>()) if (b.awoken) b.Call(b.type.OnApplicationQuit);
-            try { Application.RaiseQuitting(); } catch (Exception e) { Debug.LogException(e); }
             foreach (var g in Object.AllLive<GameObject>()) if (g.transform.parentRaw is null) Object.Kill(g);
-            Object.ProcessDestroys(true);
+            Object.ProcessDestroys();
             PlayerPrefs.Flush();
         }
 
         internal static void Track(MonoBehaviour m) { if (m.type.Loop) lock (behaviours) behaviours.Add(m); }
 
-        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
+        internal static void StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            if (!owner.gameObject.activeInHierarchy) { Debug.LogError("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!"); return null; }
+            if (!owner.gameObject.activeInHierarchy) { Debug.LogError("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!"); return; }
             var c = new Coroutine { owner = owner };
             c.stack.Push(routine);
             Step(c);
             if (!c.done) routines.Add(c);
-            return c;
-        }
-        internal static void StopCoroutines(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var c in routines) if (ReferenceEquals(c.owner, owner) && (routine == null || c.stack.Contains(routine))) c.done = true;
         }
         static void Step(Coroutine c)
         {
@@ -136,31 +128,25 @@ namespace UnityEngine
             {
                 var top = c.stack.Peek();
                 bool more;
-                try { more = top.MoveNext(); } catch (Exception e) { Debug.LogException(e, c.owner); c.done = true; return; }
+                try { more = top.MoveNext(); } catch (Exception e) { Debug.LogException(e); c.done = true; return; }
                 if (!more) { c.stack.Pop(); if (c.stack.Count == 0) c.done = true; continue; }
                 var y = top.Current;
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { c.stack.Push(nested); continue; }
+                if (y is IEnumerator nested) { c.stack.Push(nested); continue; }
                 c.wait = y; c.frame = Time.frameCount;
                 if (y is WaitForSeconds w) c.until = Time.frameTime + w.seconds;
                 return;
             }
         }
-        static bool Ready(Coroutine c, bool endOfFrame)
+        static bool Ready(Coroutine c)
         {
-            if (c.wait is WaitForEndOfFrame) return endOfFrame;
-            if (endOfFrame) return false;
             switch (c.wait)
             {
                 case WaitForSeconds _: return Time.frameTime >= c.until;
-                case Coroutine other: return other.done;
-                case CustomYieldInstruction custom: return !custom.keepWaiting;
-                case null: return Time.frameCount > c.frame;
+                case WaitForSecondsRealtime realtime: return !realtime.keepWaiting;
+                default: return Time.frameCount > c.frame;
             }
-            PropertyInfo done;
-            if (!isDone.TryGetValue(c.wait.GetType(), out done)) isDone[c.wait.GetType()] = done = c.wait.GetType().GetProperty("isDone", typeof(bool));
-            return done != null ? (bool)done.GetValue(c.wait) : Time.frameCount > c.frame;
         }
-        static void RunRoutines(bool endOfFrame)
+        static void RunRoutines()
         {
             int n = routines.Count;
             for (int i = 0; i < n; i++)
@@ -168,9 +154,7 @@ namespace UnityEngine
                 var c = routines[i];
                 if (c.done) continue;
                 if (c.owner.destroyed || !c.owner.go.activeInHierarchy) { c.done = true; continue; }
-                bool ready;
-                try { ready = Ready(c, endOfFrame); } catch (Exception e) { Debug.LogException(e, c.owner); c.done = true; continue; }
-                if (ready) Step(c);
+                if (Ready(c)) Step(c);
             }
         }
 
@@ -178,13 +162,8 @@ namespace UnityEngine
         {
             var method = ComponentType.Find(owner.GetType(), name);
             if (method == null) { Debug.LogError("Trying to Invoke method: " + owner.GetType().Name + "." + name + " couldn't be called."); return; }
-            invokes.Add(new Invocation { owner = owner, name = name, method = method, due = Time.timeAsDouble + time, repeat = repeat });
+            invokes.Add(new Invocation { owner = owner, method = method, due = Time.timeAsDouble + time, repeat = repeat });
         }
-        internal static void CancelInvokes(MonoBehaviour owner, string name)
-        {
-            foreach (var v in invokes) if (ReferenceEquals(v.owner, owner) && (name == null || v.name == name)) v.done = true;
-        }
-        internal static bool IsInvoking(MonoBehaviour owner, string name) => invokes.Any(v => !v.done && ReferenceEquals(v.owner, owner) && (name == null || v.name == name));
         static void RunInvokes()
         {
             int n = invokes.Count;
@@ -202,37 +181,24 @@ namespace UnityEngine
     public static class Time
     {
         static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
-        internal static double frameTime, fixedTimeD, unscaledFrameTime, frameDelta, unscaledDelta, lastReal = -1, smooth;
+        internal static double frameTime, fixedTimeD, frameDelta, unscaledDelta, lastReal = -1;
         internal static bool inFixed;
         internal static void Begin() { lastReal = realtimeSinceStartupAsDouble; }
         internal static void NextFrame()
         {
             double now = realtimeSinceStartupAsDouble;
             unscaledDelta = frameCount == 0 ? fixedDeltaTime : now - lastReal; lastReal = now;
-            frameDelta = Math.Min(unscaledDelta, maximumDeltaTime) * timeScale;
-            frameTime += frameDelta; unscaledFrameTime += unscaledDelta;
-            smooth = frameCount == 0 ? frameDelta : smooth + (frameDelta - smooth) * .2;
+            frameDelta = Math.Min(unscaledDelta, 1 / 3f);
+            frameTime += frameDelta;
         }
-        public static float time => (float)timeAsDouble;
-        public static double timeAsDouble => inFixed ? fixedTimeD : frameTime;
+        internal static double timeAsDouble => inFixed ? fixedTimeD : frameTime;
         public static float deltaTime => inFixed ? fixedDeltaTime : (float)frameDelta;
-        public static float smoothDeltaTime => (float)smooth;
-        public static float unscaledTime => (float)unscaledFrameTime;
-        public static double unscaledTimeAsDouble => unscaledFrameTime;
         public static float unscaledDeltaTime => (float)unscaledDelta;
-        public static float fixedDeltaTime { get; set; } = .02f;
-        public static float fixedTime => (float)fixedTimeD;
-        public static double fixedTimeAsDouble => fixedTimeD;
-        public static bool inFixedTimeStep => inFixed;
-        public static float maximumDeltaTime { get; set; } = 1 / 3f;
-        public static float timeScale { get; set; } = 1;
-        public static float timeSinceLevelLoad => time;
+        public static float fixedDeltaTime => .02f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
     }
-
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1, WindowsEditor = 7, LinuxEditor = 16, OSXEditor = 0 }
 
     public static class Application
     {
@@ -240,17 +206,9 @@ namespace UnityEngine
         static int quitCode;
         static string dataDir;
         public static event Func<bool> wantsToQuit;
-        public static event Action quitting;
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
         public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string productName => Assembly.GetEntryAssembly()?.GetName().Name ?? "Lanvatix";
-        public static string companyName => "Lanvatix";
-        public static string version => "1.0";
-        public static string dataPath => AppContext.BaseDirectory.TrimEnd('/', '\\');
         public static string persistentDataPath
         {
             get
@@ -258,15 +216,12 @@ namespace UnityEngine
                 if (dataDir != null) return dataDir;
                 var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
                 if (string.IsNullOrEmpty(config)) config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config");
-                var dir = Path.Combine(config, "unity3d", companyName, productName);
+                var dir = Path.Combine(config, "unity3d", "Lanvatix", Assembly.GetEntryAssembly()?.GetName().Name ?? "Lanvatix");
                 Directory.CreateDirectory(dir);
                 return dataDir = dir;
             }
         }
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode) => RequestQuit(exitCode);
-        public static void OpenURL(string url) { }
-        internal static void RequestQuit(int code) { quitCode = code; quitRequested = true; }
+        public static void Quit(int exitCode) { quitCode = exitCode; quitRequested = true; }
         internal static bool Quitting(out int code)
         {
             code = quitCode;
@@ -278,7 +233,6 @@ namespace UnityEngine
                     try { allow &= handler(); } catch (Exception e) { Debug.LogException(e); }
             return allow;
         }
-        internal static void RaiseQuitting() => quitting?.Invoke();
     }
 
     public static class QualitySettings { public static int vSyncCount { get; set; } }
@@ -295,42 +249,27 @@ namespace UnityEngine
                 return data;
             }
         }
-        static JValue Value(string key, JTokenType type, JTokenType other) => Data[key] is JValue v && (v.Type == type || v.Type == other) ? v : null;
-        public static string GetString(string key, string defaultValue = "") { var v = Value(key, JTokenType.String, JTokenType.String); return v == null ? defaultValue : (string)v; }
-        public static int GetInt(string key, int defaultValue = 0) { var v = Value(key, JTokenType.Integer, JTokenType.Integer); return v == null ? defaultValue : (int)v; }
-        public static float GetFloat(string key, float defaultValue = 0) { var v = Value(key, JTokenType.Float, JTokenType.Integer); return v == null ? defaultValue : (float)v; }
+        static JValue Value(string key, JTokenType type) => Data[key] is JValue v && v.Type == type ? v : null;
+        public static string GetString(string key, string defaultValue) { var v = Value(key, JTokenType.String); return v == null ? defaultValue : (string)v; }
+        public static int GetInt(string key, int defaultValue) { var v = Value(key, JTokenType.Integer); return v == null ? defaultValue : (int)v; }
         public static void SetString(string key, string value) => Data[key] = value ?? "";
         public static void SetInt(string key, int value) => Data[key] = value;
-        public static void SetFloat(string key, float value) => Data[key] = value;
-        public static bool HasKey(string key) => Data.ContainsKey(key);
-        public static void DeleteKey(string key) => Data.Remove(key);
-        public static void DeleteAll() => Data.RemoveAll();
         public static void Save() { var tmp = FilePath + ".tmp"; File.WriteAllText(tmp, Data.ToString()); File.Move(tmp, FilePath, true); }
         internal static void Flush() { if (data != null) try { Save(); } catch (Exception e) { Debug.LogException(e); } }
     }
 
     public static class Debug
     {
-        public static bool isDebugBuild => false;
         static void Write(object message) => Console.Out.WriteLine(message?.ToString() ?? "Null");
         public static void Log(object message) => Write(message);
-        public static void Log(object message, Object context) => Write(message);
         public static void LogWarning(object message) => Write(message);
-        public static void LogWarning(object message, Object context) => Write(message);
         public static void LogError(object message) => Write(message);
-        public static void LogError(object message, Object context) => Write(message);
         public static void LogException(Exception exception) => Write(exception);
-        public static void LogException(Exception exception, Object context) => Write(exception);
-        public static void LogFormat(string format, params object[] args) => Write(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write(string.Format(format, args));
     }
 
     public static class Resources
     {
         public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
-        public static Object Load(string path, Type systemTypeInstance) => null;
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.AllLive<T>();
     }
 }

@@ -27,18 +27,10 @@ namespace UnityEngine
                 JsonSerializer.Create(settings).Serialize(writer, obj, obj.GetType());
             return text.ToString();
         }
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type)
+        public static T FromJson<T>(string json)
         {
-            if (type == null) throw new ArgumentNullException(nameof(type));
-            if (string.IsNullOrEmpty(json)) return type.IsValueType ? Activator.CreateInstance(type) : null;
-            return Read(json, reader => JsonSerializer.Create(settings).Deserialize(reader, type));
-        }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (string.IsNullOrEmpty(json)) return;
-            Read(json, reader => { JsonSerializer.Create(settings).Populate(reader, objectToOverwrite); return null; });
+            if (string.IsNullOrEmpty(json)) return default;
+            return (T)Read(json, reader => JsonSerializer.Create(settings).Deserialize(reader, typeof(T)));
         }
         static object Read(string json, Func<JsonReader, object> read)
         {
@@ -58,7 +50,7 @@ namespace UnityEngine
             catch (InvalidCastException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
         }
 
-        // Fields only: public or [SerializeField], not static/readonly/const/[NonSerialized], of a type Unity serializes.
+        // Fields only: public, not static/readonly/const, of a type Unity serializes.
         sealed class UnityRules : DefaultContractResolver
         {
             protected override JsonObjectContract CreateObjectContract(Type type)
@@ -82,8 +74,7 @@ namespace UnityEngine
                 foreach (var t in chain)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
-                        if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) continue;
+                        if (f.IsInitOnly || !f.IsPublic) continue;
                         if (!Serializable(f.FieldType)) continue;
                         var p = CreateProperty(f, memberSerialization);
                         p.Readable = p.Writable = true; p.Ignored = false; p.PropertyName = f.Name;
@@ -112,13 +103,12 @@ namespace UnityEngine
         {
             static readonly Dictionary<Type, string[]> names = new Dictionary<Type, string[]>
             {
-                [typeof(Vector2)] = new[] { "x", "y" }, [typeof(Vector3)] = new[] { "x", "y", "z" }, [typeof(Vector4)] = new[] { "x", "y", "z", "w" },
-                [typeof(Quaternion)] = new[] { "x", "y", "z", "w" }, [typeof(Color)] = new[] { "r", "g", "b", "a" },
+                [typeof(Vector3)] = new[] { "x", "y", "z" }, [typeof(Color)] = new[] { "r", "g", "b", "a" },
             };
             public override bool CanConvert(Type t) => names.ContainsKey(t);
             public override void WriteJson(JsonWriter w, object value, JsonSerializer s)
             {
-                var v = value is Vector2 a ? new Vector4(a.x, a.y, 0, 0) : value is Vector3 b ? (Vector4)b : value is Quaternion q ? new Vector4(q.x, q.y, q.z, q.w) : value is Color c ? (Vector4)c : (Vector4)value;
+                var v = value is Vector3 b ? new[] { b.x, b.y, b.z } : value is Color c ? new[] { c.r, c.g, c.b, c.a } : null;
                 var n = names[value.GetType()]; w.WriteStartObject();
                 for (int i = 0; i < n.Length; i++) { w.WritePropertyName(n[i]); w.WriteValue(v[i]); }
                 w.WriteEndObject();
@@ -127,7 +117,7 @@ namespace UnityEngine
             {
                 if (r.TokenType == JsonToken.Null) return existing ?? Activator.CreateInstance(t);
                 if (r.TokenType != JsonToken.StartObject) throw new JsonSerializationException("Expected an object for " + t.Name);
-                var n = names[t]; var v = new Vector4();
+                var n = names[t]; var v = new float[4];
                 while (r.Read() && r.TokenType != JsonToken.EndObject)
                 {
                     if (r.TokenType == JsonToken.Comment) continue;
@@ -136,11 +126,8 @@ namespace UnityEngine
                     var value = r.ReadAsDouble(); if (value.HasValue) v[i] = (float)value.Value;
                 }
                 if (r.TokenType != JsonToken.EndObject) throw new JsonSerializationException("Unexpected end of " + t.Name);
-                if (t == typeof(Vector2)) return new Vector2(v.x, v.y);
-                if (t == typeof(Vector3)) return (Vector3)v;
-                if (t == typeof(Quaternion)) return new Quaternion(v.x, v.y, v.z, v.w);
-                if (t == typeof(Color)) return (Color)v;
-                return v;
+                if (t == typeof(Vector3)) return new Vector3(v[0], v[1], v[2]);
+                return new Color(v[0], v[1], v[2], v[3]);
             }
         }
 

@@ -4,36 +4,21 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    [Flags] public enum CollisionFlags { None = 0, Sides = 1, CollidedSides = 1, Above = 2, CollidedAbove = 2, Below = 4, CollidedBelow = 4 }
-
-    public struct LayerMask
-    {
-        static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask m) => m.m_Mask;
-        public static implicit operator LayerMask(int v) => new LayerMask { m_Mask = v };
-        public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(names, name);
-        public static int GetMask(params string[] layers) { int m = 0; foreach (var n in layers) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
-    }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
 
     public struct Ray
     {
         Vector3 m_Origin, m_Direction;
         public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-        public Vector3 origin { get => m_Origin; set => m_Origin = value; }
-        public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
+        public Vector3 origin => m_Origin;
+        public Vector3 direction => m_Direction;
     }
 
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
-        public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Collider : Component
@@ -72,7 +57,6 @@ namespace UnityEngine
     {
         Mesh m_Mesh;
         public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; Changed(); } }
-        public bool convex { get; set; }
         internal override bool LocalBox(out Vector3 c, out Vector3 s)
         {
             var mesh = m_Mesh; if (mesh == null) { var filter = GetComponent<MeshFilter>(); mesh = filter != null ? filter.sharedMesh : null; }
@@ -91,7 +75,6 @@ namespace UnityEngine
         public float slopeLimit { get; set; } = 45;
         public float skinWidth { get; set; } = .08f;
         public bool isGrounded { get; private set; }
-        public Vector3 velocity { get; private set; }
 
         internal override bool WorldBox(out Vector3 min, out Vector3 max)
         {
@@ -100,19 +83,17 @@ namespace UnityEngine
             var e = new Vector3(r, h, r); min = p - e; max = p + e; return true;
         }
 
-        public CollisionFlags Move(Vector3 motion)
+        public void Move(Vector3 motion)
         {
-            if (!enabled || !gameObject.activeInHierarchy) return CollisionFlags.None;
+            if (!enabled || !gameObject.activeInHierarchy) return;
             var t = transform; var start = t.position;
             WorldBox(out var lo, out var hi);
             float[] box = { lo.x, lo.y, lo.z, hi.x, hi.y, hi.z }, raised = new float[6];
             float[] d = { motion.x, motion.y, motion.z }, moved = new float[3];
             Physics.Gather();
-            var flags = CollisionFlags.None;
             moved[1] = Physics.Sweep(t, box, 1, d[1], out _);
-            if (moved[1] != d[1]) flags |= d[1] < 0 ? CollisionFlags.Below : CollisionFlags.Above;
             box[1] += moved[1]; box[4] += moved[1];
-            bool grounded = (flags & CollisionFlags.Below) != 0 || d[1] <= 0 && Physics.Sweep(t, box, 1, -Physics.GroundProbe, out _) > -Physics.GroundProbe;
+            bool grounded = d[1] < 0 && moved[1] != d[1] || d[1] <= 0 && Physics.Sweep(t, box, 1, -Physics.GroundProbe, out _) > -Physics.GroundProbe;
             for (int axis = 0; axis < 3; axis += 2)
             {
                 if (d[axis] == 0) continue;
@@ -126,23 +107,18 @@ namespace UnityEngine
                         float stepped = Physics.Sweep(t, raised, axis, d[axis], out _);
                         if (Math.Abs(stepped) > Math.Abs(m) + 1e-4f) { Array.Copy(raised, box, 6); moved[1] += rise; m = stepped; }
                     }
-                    if (m != d[axis]) flags |= CollisionFlags.Sides;
                 }
                 box[axis] += m; box[axis + 3] += m; moved[axis] = m;
             }
             var delta = new Vector3(moved[0], moved[1], moved[2]);
             t.position = start + delta;
-            velocity = Time.deltaTime > 0 ? delta / Time.deltaTime : Vector3.zero;
             isGrounded = grounded;
-            return flags;
         }
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
-        public static Vector3 gravity = new Vector3(0, -9.81f, 0);
-        public static bool queriesHitTriggers = true;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         internal const float GroundProbe = .01f;
         const float Eps = 1e-3f;
 
@@ -194,7 +170,7 @@ namespace UnityEngine
         static bool Live(Collider c) { if (c == null || !c.enabled) return false; var go = c.gameObject; return go != null && go.activeInHierarchy; }
         static bool Accept(Collider c, int layerMask, QueryTriggerInteraction q)
         {
-            if (c.isTrigger && (q == QueryTriggerInteraction.Ignore || q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers)) return false;
+            if (c.isTrigger && q == QueryTriggerInteraction.Ignore) return false;
             return Live(c) && (layerMask & 1 << c.gameObject.layer) != 0;
         }
         static bool Within(Transform t, Transform root) { for (; !ReferenceEquals(t, null); t = t.parent) if (ReferenceEquals(t, root)) return true; return false; }
@@ -242,17 +218,13 @@ namespace UnityEngine
             }
             if (found < 0) return false;
             var normal = Vector3.zero; normal[face] = dir[face] > 0 ? -1 : 1;
-            hitInfo = new RaycastHit { point = origin + direction * best, normal = normal, distance = best, collider = bc[found] };
+            hitInfo = new RaycastHit { point = origin + direction * best, normal = normal, collider = bc[found] };
             return true;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var m = Matrix4x4.Rotate(orientation.x == 0 && orientation.y == 0 && orientation.z == 0 ? Quaternion.identity : orientation);
             var e = new Vector3(
@@ -260,12 +232,10 @@ namespace UnityEngine
                 Math.Abs(m.m10) * halfExtents.x + Math.Abs(m.m11) * halfExtents.y + Math.Abs(m.m12) * halfExtents.z,
                 Math.Abs(m.m20) * halfExtents.x + Math.Abs(m.m21) * halfExtents.y + Math.Abs(m.m22) * halfExtents.z);
             float x0 = center.x - e.x, y0 = center.y - e.y, z0 = center.z - e.z, x1 = center.x + e.x, y1 = center.y + e.y, z1 = center.z + e.z;
-            var result = new List<Collider>(); Gather(); var b = bx;
+            Gather(); var b = bx;
             for (int i = 0, o = 0; i < total; i++, o += 6)
-                if (b[o] < x1 && b[o + 3] > x0 && b[o + 1] < y1 && b[o + 4] > y0 && b[o + 2] < z1 && b[o + 5] > z0 && Accept(bc[i], layerMask, queryTriggerInteraction)) result.Add(bc[i]);
-            return result.ToArray();
+                if (b[o] < x1 && b[o + 3] > x0 && b[o + 1] < y1 && b[o + 4] > y0 && b[o + 2] < z1 && b[o + 5] > z0 && Accept(bc[i], layerMask, queryTriggerInteraction)) return true;
+            return false;
         }
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
     }
 }
