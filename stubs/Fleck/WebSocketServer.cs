@@ -23,7 +23,6 @@ namespace Fleck
     {
         string Path { get; }
         IDictionary<string, string> Headers { get; }
-        string ClientIpAddress { get; }
     }
 
     public interface IWebSocketConnection
@@ -78,7 +77,6 @@ namespace Fleck
         {
             public string Path { get; set; }
             public IDictionary<string, string> Headers { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            public string ClientIpAddress { get; set; }
         }
 
         sealed class Connection : IWebSocketConnection
@@ -144,7 +142,6 @@ namespace Fleck
                 var request = lines[0].Split(' ');
                 if (request.Length != 3 || request[0] != "GET") return null;
                 info.Path = request[1];
-                info.ClientIpAddress = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
                 for (int i = 1; i < lines.Length; i++)
                 {
                     int colon = lines[i].IndexOf(':');

@@ -36,7 +36,6 @@ namespace Unity.Netcode
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public bool IsServer { get; private set; }
         public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public bool IsListening => run != null;
         public bool ShutdownInProgress => false;
@@ -77,7 +76,7 @@ namespace Unity.Netcode
             var r = new Run();
             try { r.Listener = new TcpListener(IPAddress.Parse(Transport.ListenAddress ?? "0.0.0.0"), Transport.Port); r.Listener.Start(); }
             catch (Exception) { return false; }
-            Begin(r); IsServer = true; IsHost = IsClient = IsConnectedClient = host;
+            Begin(r); IsServer = true; IsHost = IsConnectedClient = host;
             if (host) { ids.Add(ServerClientId); r.Post(null, 2, null); }
             int timeout = Timeout;
             new Thread(() =>
@@ -100,7 +99,7 @@ namespace Unity.Netcode
         {
             if (IsListening || Transport == null) return false;
             var r = new Run();
-            Begin(r); IsClient = true; DisconnectReason = "";
+            Begin(r); DisconnectReason = "";
             r.Server = new NetcodeLink(ServerClientId, new Socket(SocketType.Stream, ProtocolType.Tcp), Timeout, r.Post);
             r.Server.Connect(Transport.Address, Transport.Port, NetworkConfig.ConnectionData ?? Array.Empty<byte>());
             return true;
@@ -118,7 +117,7 @@ namespace Unity.Netcode
                 foreach (var link in r.Links.Values) link.Close();
                 r.Server?.Close();
             }
-            ids.Clear(); IsServer = IsHost = IsClient = IsConnectedClient = false; CustomMessagingManager = null;
+            ids.Clear(); IsServer = IsHost = IsConnectedClient = false; CustomMessagingManager = null;
         }
 
         void Update()
