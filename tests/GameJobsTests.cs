@@ -64,6 +64,20 @@ namespace Lanvatix.Tests
         }
 
         [Fact]
+        public void AnOptionWithoutItsValueKeepsTheDefaultAndAnUnknownTemplateIsBlankCanvasByName()
+        {
+            var home = Home();
+            using (var server = new Programs(Game, home, "--server", "--metrics", "--port", "18221", "--template", "7"))
+            {
+                Assert.True(server.WaitForOutput("LANVATIX_SERVER_READY port=18221 template=2", 60), server.Output);
+                Assert.True(server.WaitFor(() => File.Exists(Path.Combine(SaveFolder(home), "engineering.json.metrics.json")), 10), server.Output);
+            }
+            var host = new GameObject("Host").AddComponent<GameApp>().Session;
+            Assert.True(host.Host(7, 18222, true), host.Status);
+            try { Assert.Equal("Blank Canvas", host.World.name); } finally { host.Leave(); }
+        }
+
+        [Fact]
         public void ARoomOfSixteenRefusesTheSeventeenth()
         {
             var reports = Programs.Folder();

@@ -22,7 +22,7 @@ namespace Lanvatix
         {
             var args = Environment.GetCommandLineArgs();
             int index = Array.IndexOf(args, name);
-            return index >= 0 && index + 1 < args.Length ? args[index + 1] : fallback;
+            return index >= 0 && index + 1 < args.Length && !args[index + 1].StartsWith("--") ? args[index + 1] : fallback;
         }
 
         public static bool HasArg(string name) { return Array.IndexOf(Environment.GetCommandLineArgs(), name) >= 0; }

@@ -87,7 +87,7 @@ namespace Lanvatix
             if(Active||manager.ShutdownInProgress)return false;
             leaving=false;
             ClearSession();
-            World=new WorldData{template=Mathf.Clamp(template,0,2),name=TemplateName(template)};
+            World=new WorldData{template=Mathf.Clamp(template,0,2),name=TemplateName(Mathf.Clamp(template,0,2))};
             var recovered="";
             try{if(WorldStore.HasStoredWorld(SavePath))World=WorldStore.LoadRecovering(SavePath,World.template,out recovered);}
             catch(Exception exception){Status="Cannot host: "+exception.Message;Debug.LogWarning("LANVATIX_SAVE_BLOCKED "+Status);return false;}
