@@ -305,5 +305,20 @@ namespace Lanvatix.Tests
             Assert.Equal("msy-secret-key", reopened.MeshyKey);
             Assert.Equal("https://studio.example.test", reopened.Settings.endpoint);
         }
+
+        [Fact]
+        public void OpeningAProjectKeepsADraftOfUnsavedWorkAndPutsTheFileFirstInRecentProjects()
+        {
+            Assert.NotNull(StudioData.Home);
+            var app = new GameObject("Studio").AddComponent<StudioApp>();
+            var unsaved = app.Document.Project;
+            unsaved.entities.Add(new StudioEntity { name = "unsaved" }); app.Document.Dirty = true;
+            string file = Path.Combine(StudioData.Home, "opened.nvscene");
+            File.WriteAllText(file, StudioDocument.Encode(new StudioProject { name = "Opened" }));
+            app.Open(file);
+            Assert.Single(Directory.GetFiles(StudioProjectHistory.RecoveryFolder, unsaved.id + "-*.nvscene"));
+            Assert.Equal("Opened", app.Document.Project.name);
+            Assert.Equal(Path.GetFullPath(file), app.Services.Settings.recentProjects[0]);
+        }
     }
 }

@@ -32,6 +32,9 @@ namespace Lanvatix.Studio
         CharacterController character;
         float yaw, fall;
         bool autoPlay;
+        const float PanelWidth = 380;
+        Vector2 scroll;
+        string projectPath = "", assetPath = "", meshyName = "", meshyPrompt = "";
 
         [RuntimeInitializeOnLoadMethod]
         static void Boot()
@@ -56,6 +59,7 @@ namespace Lanvatix.Studio
             catch (Exception e) { Notify("Could not open " + path + ": " + e.Message); Document.Replace(new StudioProject(), null, false); }
             Scene.Rebuild(Document.Project);
             FrameAll();
+            projectPath = Document.FilePath ?? "";
             autoPlay = GameApp.HasArg("--studio-play");
             if (GameApp.HasArg("--defense-test")) gameObject.AddComponent<DefenseProbe>();
             if (GameApp.HasArg("--studio-cloud-test")) gameObject.AddComponent<StudioCloudProbe>();
@@ -96,6 +100,17 @@ namespace Lanvatix.Studio
             var p = Document.Project;
             if (!Document.Dirty && (Document.FilePath != null || p.entities.Count == 0)) return;
             StudioDocument.AtomicWrite(Path.Combine(StudioProjectHistory.RecoveryFolder, p.id + "-" + DateTime.UtcNow.ToString("yyyyMMddTHHmmss") + ".nvscene"), StudioDocument.Encode(p));
+        }
+
+        public void Open(string path) { Open(StudioDocument.Decode(File.ReadAllText(path)), path); }
+
+        public void Open(StudioProject project, string path)
+        {
+            PreserveDraft();
+            Document.Replace(project, path, false);
+            Scene.Rebuild(project); FrameAll();
+            projectPath = Document.FilePath ?? "";
+            Services.Status = (path == null ? "New project: " : "Opened ") + project.name + RememberCurrentProject();
         }
 
         public string RememberCurrentProject()
@@ -201,6 +216,11 @@ namespace Lanvatix.Studio
         {
             if (autoPlay && Scene.Loading == 0) { autoPlay = false; if (!Playing) TogglePlay(); }
             if (Input.GetKeyDown(KeyCode.F5)) TogglePlay();
+            if (!Playing && Input.GetMouseButtonDown(0) && Input.mousePosition.x > PanelWidth + 16)
+            {
+                Document.Selection.Clear();
+                if (Physics.Raycast(view.ScreenPointToRay(Input.mousePosition), out RaycastHit hit, 1000f) && hit.collider.GetComponentInParent<StudioHandle>() is StudioHandle handle) Document.Selection.Add(handle.Id);
+            }
             if (character == null) return;
             float dt = Time.deltaTime;
             if (Input.GetMouseButton(1)) yaw += Input.GetAxis("Mouse X") * 3;
@@ -226,6 +246,88 @@ namespace Lanvatix.Studio
             }
             var look = Quaternion.Euler(20, yaw, 0);
             view.transform.SetPositionAndRotation(character.transform.position + Vector3.up * 1.5f - look * Vector3.forward * 7, look);
+        }
+
+        void OnGUI()
+        {
+            GUILayout.BeginArea(new Rect(8, 8, PanelWidth, Screen.height - 16));
+            if (Playing) { if (GUILayout.Button("Stop")) Call(TogglePlay); GUILayout.EndArea(); return; }
+            scroll = GUILayout.BeginScrollView(scroll);
+            GUILayout.Label("Project · " + Document.Project.name);
+            projectPath = GUILayout.TextField(projectPath);
+            GUILayout.BeginHorizontal();
+            if (GUILayout.Button("New")) Call(() => Open(new StudioProject(), null));
+            if (GUILayout.Button("New defense")) Call(() => Open(DefenseTemplate.Create(Services), null));
+            if (GUILayout.Button("New expedition")) Call(() => Open(DefenseTemplate.CreateExpedition(Services), null));
+            GUILayout.EndHorizontal();
+            GUILayout.BeginHorizontal();
+            if (GUILayout.Button("Open")) Call(() => Open(projectPath));
+            if (GUILayout.Button("Save")) Call(() => { Document.Save(projectPath != "" ? projectPath : Path.Combine(StudioServices.ProjectsPath, Document.Project.id + ".nvscene")); projectPath = Document.FilePath; Services.Status = "Saved " + projectPath + RememberCurrentProject(); });
+            GUILayout.EndHorizontal();
+            foreach (var recent in Services.Settings.recentProjects.ToArray())
+                if (GUILayout.Button(recent)) Call(() => Open(recent));
+            GUILayout.Label("Play");
+            GUILayout.BeginHorizontal();
+            if (GUILayout.Button("Play")) Call(TogglePlay);
+            if (GUILayout.Button("Export")) Call(() => ExportPlayable(true));
+            GUILayout.EndHorizontal();
+            GUILayout.Label("Assets · " + Services.Assets.Count + " models · " + Services.Icons.Count + " icons");
+            assetPath = GUILayout.TextField(assetPath);
+            GUILayout.BeginHorizontal();
+            if (GUILayout.Button("Import model")) Call(() => { Services.ImportFile(assetPath); Services.Status = "Model imported: " + Path.GetFileName(assetPath); });
+            if (GUILayout.Button("Import icon")) Call(() => { Services.ImportIconFile(assetPath); Services.Status = "Icon imported: " + Path.GetFileName(assetPath); });
+            GUILayout.EndHorizontal();
+            GUILayout.Label("Meshy · name and prompt");
+            meshyName = GUILayout.TextField(meshyName);
+            meshyPrompt = GUILayout.TextField(meshyPrompt);
+            if (GUILayout.Button("Generate")) Call(() => Services.CreateMeshy(meshyName, meshyPrompt));
+            foreach (var task in Services.Tasks.ToArray())
+            {
+                GUILayout.Label(task.name + " · " + task.mode + " · " + task.status + " " + task.progress + "% " + task.error);
+                GUILayout.BeginHorizontal();
+                if (GUILayout.Button("Refresh")) Call(() => Services.PollMeshy(task));
+                if (task.status == "SUCCEEDED" && GUILayout.Button("Download")) Call(() => Services.PollMeshy(task, true));
+                if (task.status == "SUCCEEDED" && task.mode == "preview" && GUILayout.Button("Refine")) Call(() => Services.CreateMeshy(task.name, task.prompt, task.id));
+                GUILayout.EndHorizontal();
+            }
+            GUILayout.Label("Settings · endpoint, token, Meshy key");
+            Services.Settings.endpoint = GUILayout.TextField(Services.Settings.endpoint);
+            Services.Settings.token = GUILayout.PasswordField(Services.Settings.token, '*');
+            Services.MeshyKey = GUILayout.PasswordField(Services.MeshyKey, '*');
+            if (GUILayout.Button("Save settings")) Call(Services.SaveSettings);
+            GUILayout.Label("Cloud");
+            GUILayout.BeginHorizontal();
+            if (GUILayout.Button("Refresh")) Call(Services.RefreshCloud);
+            if (GUILayout.Button("Save")) Call(() => Services.SaveCloud(false));
+            if (GUILayout.Button("Publish")) Call(() => Services.SaveCloud(true));
+            if (GUILayout.Button("History")) Call(Services.History);
+            GUILayout.EndHorizontal();
+            foreach (var cloud in Services.CloudProjects.ToArray())
+                if (GUILayout.Button("Open " + ((string)cloud["name"] ?? (string)cloud["id"]))) Call(() => Services.LoadCloud((string)cloud["id"]));
+            GUILayout.Label("Hub · name and endpoint");
+            HubName = GUILayout.TextField(HubName);
+            HubEndpoint = GUILayout.TextField(HubEndpoint);
+            if (GUILayout.Button("Refresh")) Call(RefreshHub);
+            foreach (var map in HubMaps.ToArray())
+                if (GUILayout.Button("Join " + map["name"])) Call(() => JoinHub((string)map["id"], null));
+            foreach (var room in HubRooms.ToArray())
+                if (GUILayout.Button("Join " + room["name"] + " · " + room["players"] + " players")) Call(() => JoinHub((string)room["map"], (string)room["id"]));
+            GUILayout.Label(HubStatus);
+            GUILayout.Label(Services.Status + (Services.Busy ? " · working" : ""));
+            GUILayout.Label(string.Join("\n", Console.Skip(Math.Max(0, Console.Count - 6))));
+            GUILayout.EndScrollView();
+            GUILayout.EndArea();
+        }
+
+        void Call(Action call) { Call(() => { call(); return Task.CompletedTask; }); }
+
+        async void Call(Func<Task> call)
+        {
+            if (Services.Busy) return;
+            Services.Busy = true;
+            try { await call(); }
+            catch (Exception e) { Notify(e.Message); }
+            finally { Services.Busy = false; }
         }
 
         public async Task RefreshHub()

@@ -86,4 +86,18 @@ namespace UnityEngine
         public static void SetNextControlName(string name) { }
         public static void FocusControl(string name) { }
     }
+
+    public static class GUILayout
+    {
+        public static void BeginArea(Rect screenRect) { }
+        public static void EndArea() { }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition) => scrollPosition;
+        public static void EndScrollView() { }
+        public static void BeginHorizontal() { }
+        public static void EndHorizontal() { }
+        public static void Label(string text) { }
+        public static bool Button(string text) => false;
+        public static string TextField(string text) => text;
+        public static string PasswordField(string password, char maskChar) => password;
+    }
 }
