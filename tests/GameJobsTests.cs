@@ -190,7 +190,7 @@ namespace Lanvatix.Tests
         [Fact]
         public void OneJumpPressTakesOffOnce()
         {
-            var report = Path.Combine(Programs.Folder(), "jump.json");
+            var report = Path.Combine(Programs.Folder(), "not-yet-made", "jump.json");
             using var host = new Programs(Game, Home(), "--host", "--port", "18215", "--scenario", "jump-loss", "--report", report);
             Passed(host, report, 60);
         }
@@ -222,6 +222,7 @@ namespace Lanvatix.Tests
             var reports = Programs.Folder();
             string hostOut = Path.Combine(reports, "host"), guestOut = Path.Combine(reports, "guest");
             var home = Home();
+            File.WriteAllText(hostOut + ".sent-1.json", "{}"); // left by an earlier run with the same report path
             using var host = new Programs(Game, home, "--host", "--port", "18218", "--collaboration-test", "--report", hostOut);
             Assert.True(host.WaitFor(() => File.Exists(hostOut + ".ready.json"), 60), host.Output);
             using var guest = Client(18218, guestOut, "--collaboration-test");

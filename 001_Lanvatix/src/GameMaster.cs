@@ -87,7 +87,7 @@ namespace Lanvatix
                 status=session.Status,hash=EngineeringProbe.Hash(session.World),world=session.World,utc=DateTime.UtcNow.ToString("O"),
                 requestReadRetries=requestReadRetries};
         }
-        void Write(string path,Response value){File.WriteAllText(path+".tmp",JsonUtility.ToJson(value,true));File.Move(path+".tmp",path);}
+        void Write(string path,Response value){File.WriteAllText(path+".tmp",JsonUtility.ToJson(value,true));File.Move(path+".tmp",path,true);}
         System.Collections.IEnumerator Start()
         {
             session=GameApp.Instance.Session;
@@ -132,6 +132,7 @@ namespace Lanvatix
         {
             session=GameApp.Instance.Session;scenario=GameApp.Arg("--scenario","");inputLoad=GameApp.HasArg("--input-load");
             output=GameApp.Arg("--report",Path.Combine(Application.persistentDataPath,"engineering.json"));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output)));
             if(GameApp.HasArg("--metrics"))InvokeRepeating(nameof(Metrics),1,1);
             if(scenario!="")StartCoroutine(Run());
         }
