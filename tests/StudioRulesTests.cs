@@ -126,6 +126,17 @@ namespace Lanvatix.Tests
         }
 
         [Fact]
+        public void ALevelUpLeavesAFallenPlayerWaitingToRespawn()
+        {
+            var sim = Play(Game(d => { d.enemies[0].health = 10; d.waves[0].delay = 3; }, Role("EnemySpawn", 10, 0)));
+            Assert.True(sim.Command("p1", "build", "turret", new Vector3(6, 0, 0)));
+            var fallen = sim.State.players[0]; fallen.hp = 0; fallen.respawn = 6; sim.State.xp = 80;
+            Run(sim, 5);
+            Assert.Equal(2, sim.State.level);
+            Assert.Equal(0, fallen.hp);
+        }
+
+        [Fact]
         public void GameplayValidationRefusesBrokenReferences()
         {
             Game().defense.Validate();
@@ -301,7 +312,10 @@ namespace Lanvatix.Tests
             services.Settings.endpoint = "https://studio.example.test"; services.MeshyKey = "msy-secret-key";
             services.SaveSettings();
             Assert.DoesNotContain("msy-secret-key", File.ReadAllText(Path.Combine(StudioServices.DataPath, "meshy.dpapi")));
+            string library = Path.Combine(StudioServices.DataPath, "library.json"), kept = File.Exists(library) ? File.ReadAllText(library) : "[]";
+            File.WriteAllText(library, "[{ broken");
             var reopened = Services();
+            File.WriteAllText(library, kept);
             Assert.Equal("msy-secret-key", reopened.MeshyKey);
             Assert.Equal("https://studio.example.test", reopened.Settings.endpoint);
         }
@@ -319,6 +333,24 @@ namespace Lanvatix.Tests
             Assert.Single(Directory.GetFiles(StudioProjectHistory.RecoveryFolder, unsaved.id + "-*.nvscene"));
             Assert.Equal("Opened", app.Document.Project.name);
             Assert.Equal(Path.GetFullPath(file), app.Services.Settings.recentProjects[0]);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task SceneBoundsTakeInEveryObjectAndAFailedModelLoadIsTriedAgain()
+        {
+            Assert.NotNull(StudioData.Home);
+            var app = new GameObject("Studio").AddComponent<StudioApp>();
+            var project = new StudioProject();
+            project.entities.Add(new StudioEntity());
+            project.entities.Add(new StudioEntity { kind = "Group", position = new Vector3(30, 0, 0) });
+            app.Open(project, null);
+            Assert.True(app.Scene.Bounds(app.Scene.Objects.Keys).max.x >= 30);
+
+            string hash = app.Services.Assets[0].hash, file = Path.Combine(StudioServices.AssetsPath, hash);
+            File.Move(file, file + ".away");
+            await Assert.ThrowsAsync<FileNotFoundException>(() => app.Scene.InstantiateAsset(hash, app.Scene.transform));
+            File.Move(file + ".away", file);
+            Assert.NotNull(await app.Scene.InstantiateAsset(hash, app.Scene.transform));
         }
     }
 }

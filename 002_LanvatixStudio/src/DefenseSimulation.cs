@@ -250,7 +250,7 @@ namespace Lanvatix.Studio
             {
                 var enemy = Config.enemies.Find(v => v.id == target.spec); Grant(enemy.rewardResource, enemy.reward); State.xp += enemy.xp; State.kills++; source.kills++;
                 Event("kill", "+" + enemy.reward, target.position, target.position, enemy.id);
-                while (State.xp >= State.level * 90) { State.xp -= State.level * 90; State.level++; Grant(Config.currencies[0].id, 20); foreach (DefenseActor p2 in State.players) { p2.maxHp += 12; p2.hp = Mathf.Min(p2.maxHp, p2.hp + 40); } Event("level", "等级提升 Lv." + State.level, State.core, State.core); }
+                while (State.xp >= State.level * 90) { State.xp -= State.level * 90; State.level++; Grant(Config.currencies[0].id, 20); foreach (DefenseActor p2 in State.players) { p2.maxHp += 12; if (p2.hp > 0) p2.hp = Mathf.Min(p2.maxHp, p2.hp + 40); } Event("level", "等级提升 Lv." + State.level, State.core, State.core); }
             }
         }
         Vector3 Navigate(DefenseActor e, Vector3 target)

@@ -55,19 +55,25 @@ namespace Lanvatix.Studio
         {
             app = owner;
             Directory.CreateDirectory(DataPath); Directory.CreateDirectory(ProjectsPath); Directory.CreateDirectory(AssetsPath);
-            try
+            void Load(Action read) { try { read(); } catch (Exception problem) { Status = "Settings: " + problem.Message; } }
+            Load(() =>
             {
                 var path = Path.Combine(DataPath, "settings.json");
                 if (File.Exists(path)) Settings = JsonUtility.FromJson<StudioSettings>(File.ReadAllText(path));
-                if (File.Exists(Path.Combine(DataPath, "library.json"))) Assets.AddRange(JsonConvert.DeserializeObject<List<StudioAsset>>(File.ReadAllText(Path.Combine(DataPath, "library.json"))));
-                if (File.Exists(Path.Combine(DataPath, "icons.json"))) Icons.AddRange(JsonConvert.DeserializeObject<List<StudioAsset>>(File.ReadAllText(Path.Combine(DataPath, "icons.json"))));
-                if (File.Exists(Path.Combine(DataPath, "meshy-tasks.json"))) Tasks.AddRange(JsonConvert.DeserializeObject<List<StudioMeshyTask>>(File.ReadAllText(Path.Combine(DataPath, "meshy-tasks.json"))));
+            });
+            Load(() => { if (File.Exists(Path.Combine(DataPath, "library.json"))) Assets.AddRange(JsonConvert.DeserializeObject<List<StudioAsset>>(File.ReadAllText(Path.Combine(DataPath, "library.json")))); });
+            Load(() => { if (File.Exists(Path.Combine(DataPath, "icons.json"))) Icons.AddRange(JsonConvert.DeserializeObject<List<StudioAsset>>(File.ReadAllText(Path.Combine(DataPath, "icons.json")))); });
+            Load(() => { if (File.Exists(Path.Combine(DataPath, "meshy-tasks.json"))) Tasks.AddRange(JsonConvert.DeserializeObject<List<StudioMeshyTask>>(File.ReadAllText(Path.Combine(DataPath, "meshy-tasks.json")))); });
+            Load(() =>
+            {
                 if (File.Exists(Path.Combine(DataPath, "cloud-versions.json")))
                     foreach (var version in JsonConvert.DeserializeObject<Dictionary<string, int>>(File.ReadAllText(Path.Combine(DataPath, "cloud-versions.json")))) CloudVersions[version.Key] = version.Value;
+            });
+            Load(() =>
+            {
                 MeshyKey = System.Environment.GetEnvironmentVariable("MESHY_API_KEY") ?? "";
                 if (string.IsNullOrEmpty(MeshyKey)) MeshyKey = ReadSecret();
-            }
-            catch (Exception problem) { Status = "Settings: " + problem.Message; }
+            });
         }
         public void SaveSettings()
         {
