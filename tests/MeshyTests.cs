@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Lanvatix.Tests
 {
-    /// Issue 6 (S10): Meshy text-to-3D through StudioServices against the Meshy stand-in, reached as the process's HTTPS proxy.
+    /// Meshy text-to-3D through StudioServices against the Meshy stand-in, reached as the process's HTTPS proxy.
     [Collection("StudioData")]
     public sealed class MeshyTests
     {

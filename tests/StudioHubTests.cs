@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Lanvatix.Tests
 {
-    /// Issue 5: the Studio Hub (S7) as its own process, and two Studios playing one room through it (S8).
+    /// The Studio Hub as its own process, and two Studios playing one room through it.
     [Collection("StudioData")]
     public sealed class StudioHubTests
     {

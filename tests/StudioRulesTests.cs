@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Lanvatix.Tests
 {
-    /// The rules the Studio jobs rest on: gameplay simulation (S3/S4), project files (S1), scripts (S6), wire and input (S7/S8), asset library (S2).
+    /// The rules the Studio jobs rest on: gameplay simulation, project files, scripts, wire and input, asset library.
     [Collection("StudioData")]
     public class StudioRulesTests
     {
