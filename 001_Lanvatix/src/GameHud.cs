@@ -11,7 +11,7 @@ namespace Lanvatix
         GameApp app;
         GameSession session;
         string address = "203.0.113.10";
-        string port = "17777";
+        string port = GameSession.DefaultPort.ToString();
         string message = "";
         string name;
         int template;
@@ -36,7 +36,7 @@ namespace Lanvatix
         public void Initialize(GameApp game)
         {
             app = game; session = app.Session; name = session.PlayerName;
-            partIcons = new Texture2D[12];
+            partIcons = new Texture2D[WorldRules.KindCount];
             for (int i = 0; i < partIcons.Length; i++) partIcons[i] = Resources.Load<Texture2D>("Icons/part_" + i);
         }
 
@@ -86,7 +86,7 @@ namespace Lanvatix
             if (tab == 2)
             {
                 Text(40, 365, w, 28, "Make it yours", 24, white, true); Text(40, 410, w, 24, "DISPLAY NAME", 11, muted, true); name = Field(new Rect(40, 440, w, 46), name, 20, "profileName");
-                Text(40, 515, w, 26, "YOUR COLOR", 11, muted, true); for (int i = 0; i < 8; i++) { Rect r = new Rect(40 + i * (w / 8), 551, w / 8 - 8, 48); Fill(r, WorldView.Palette[i]); if (i == session.AvatarColor) Text(r.x + 12, r.y + 12, 28, 30, "+", 22, ink, true); if (GUI.Button(r, "", GUIStyle.none)) session.UpdateProfile(name, i); }
+                Text(40, 515, w, 26, "YOUR COLOR", 11, muted, true); for (int i = 0; i < WorldRules.ColorCount; i++) { Rect r = new Rect(40 + i * (w / WorldRules.ColorCount), 551, w / WorldRules.ColorCount - 8, 48); Fill(r, WorldView.Palette[i]); if (i == session.AvatarColor) Text(r.x + 12, r.y + 12, 28, 30, "+", 22, ink, true); if (GUI.Button(r, "", GUIStyle.none)) session.UpdateProfile(name, i); }
                 if (Button(new Rect(40, 632, w, 48), "SAVE AVATAR", true)) session.UpdateProfile(name, session.AvatarColor);
             }
             else if (tab == 1)
@@ -148,7 +148,7 @@ namespace Lanvatix
         {
             float left = Width / 2 - 332, y = Height - 185; Fill(HudLayout.BuildPanel(Width, Height), ink);
             Text(left, y - 35, 430, 27, session.CanBuild ? "PARTS   /   " + session.World.blocks.Count + " OF 768" : "HOST HAS DISABLED BUILDING", 12, mint, true);
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < WorldRules.KindCount; i++)
             {
                 Rect r = new Rect(left + i % 6 * 112, y + i / 6 * 73, 104, 66); if (Button(r, "", app.Part == i)) app.Part = i;
                 if (partIcons[i] != null) GUI.DrawTexture(new Rect(r.x + 31, r.y - 2, 43, 43), partIcons[i], ScaleMode.ScaleToFit, true);

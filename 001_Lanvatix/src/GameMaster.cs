@@ -197,7 +197,7 @@ namespace Lanvatix
             for(int cycle=0;cycle<cycles;cycle++)
             {
                 for(int i=0;i<20;i++)
-                {int before=session.World.revision;session.SubmitBuild(new BuildCommand{action="place",block=new BlockData{x=4+i%2,z=-16+i/2,y=0,kind=i%12,color=i%8}});yield return AwaitRevision(before);if(session.World.revision!=before+1){Finish(false,"Placement failed at "+cycle+"/"+i+" "+session.Status);yield break;}}
+                {int before=session.World.revision;session.SubmitBuild(new BuildCommand{action="place",block=new BlockData{x=4+i%2,z=-16+i/2,y=0,kind=i%WorldRules.KindCount,color=i%WorldRules.ColorCount}});yield return AwaitRevision(before);if(session.World.revision!=before+1){Finish(false,"Placement failed at "+cycle+"/"+i+" "+session.Status);yield break;}}
                 for(int i=0;i<20;i++)
                 {int before=session.World.revision;session.SubmitBuild(new BuildCommand{action="undo"});yield return AwaitRevision(before);if(session.World.revision!=before+1){Finish(false,"Undo failed: "+session.Status);yield break;}}
             }
@@ -228,19 +228,19 @@ namespace Lanvatix
         string Contents(){return string.Join("|",session.World.blocks.OrderBy(b=>b.id).Select(b=>JsonUtility.ToJson(b)));}
         IEnumerator Capacity()
         {
-            if(session.World.blocks.Count!=768){Finish(false,"Expected a full 768-part world");yield break;}
+            if(session.World.blocks.Count!=WorldRules.MaxBlocks){Finish(false,"Expected a full 768-part world");yield break;}
             int revision=session.World.revision,allocator=session.World.nextId;string contents=Contents();
             var placement=new BuildCommand{action="place",block=new BlockData{x=4,z=-12,y=0,kind=11,color=2}};
             session.SubmitBuild(placement);yield return new WaitForSeconds(1);
-            if(session.World.revision!=revision||session.World.blocks.Count!=768||!session.Status.Contains("limit")){Finish(false,"Full-world placement was not explicitly rejected");yield break;}
+            if(session.World.revision!=revision||session.World.blocks.Count!=WorldRules.MaxBlocks||!session.Status.Contains("limit")){Finish(false,"Full-world placement was not explicitly rejected");yield break;}
             var removal=session.World.blocks.OrderBy(b=>Vector3.Distance(b.Position,session.LocalAvatar.Data.position)).First();
             session.SubmitBuild(new BuildCommand{action="delete",id=removal.id});yield return AwaitRevision(revision);
-            if(session.World.revision!=revision+1||session.World.blocks.Count!=767){Finish(false,"Could not free capacity");yield break;}
+            if(session.World.revision!=revision+1||session.World.blocks.Count!=WorldRules.MaxBlocks-1){Finish(false,"Could not free capacity");yield break;}
             session.SubmitBuild(placement);yield return AwaitRevision(revision+1);
-            if(session.World.revision!=revision+2||session.World.blocks.Count!=768){Finish(false,"Freed capacity could not be reused");yield break;}
+            if(session.World.revision!=revision+2||session.World.blocks.Count!=WorldRules.MaxBlocks){Finish(false,"Freed capacity could not be reused");yield break;}
             session.SubmitBuild(new BuildCommand{action="undo"});yield return AwaitRevision(revision+2);
             session.SubmitBuild(new BuildCommand{action="undo"});yield return AwaitRevision(revision+3);
-            bool ok=session.World.revision==revision+4&&session.World.nextId==allocator+1&&session.World.blocks.Count==768&&Contents()==contents;
+            bool ok=session.World.revision==revision+4&&session.World.nextId==allocator+1&&session.World.blocks.Count==WorldRules.MaxBlocks&&Contents()==contents;
             Finish(ok,"Rejected part 769; delete/place/two undos restored all 768 original parts");
         }
         IEnumerator Reconnect()
@@ -264,7 +264,7 @@ namespace Lanvatix
             for(int i=0;i<60;i++)
             {
                 view.SetTemplate(1);yield return null;view.SetTemplate(2);yield return null;view.SetTemplate(0);yield return null;
-                var avatar=new GameObject("Lifecycle avatar");avatar.AddComponent<AvatarView>().Initialize(view,new PlayerData{name="Test",color=i%8},false);
+                var avatar=new GameObject("Lifecycle avatar");avatar.AddComponent<AvatarView>().Initialize(view,new PlayerData{name="Test",color=i%WorldRules.ColorCount},false);
                 Destroy(avatar);yield return null;yield return null;
                 if(view.OwnedMaterialCount!=baseline){Finish(false,"Material ownership grew on cycle "+i);yield break;}
                 if(Resources.FindObjectsOfTypeAll<Material>().Length>nativeBaseline){Finish(false,"Native material count grew on cycle "+i);yield break;}

@@ -143,7 +143,7 @@ namespace Lanvatix
             messages.RegisterNamedMessageHandler("nv.profile",(id,r)=>ServerMessage<ProfileCommand>(id,r,HandleProfile));
             messages.RegisterNamedMessageHandler("nv.chat.request",(id,r)=>ServerMessage<ChatLine>(id,r,HandleChat));
             messages.RegisterNamedMessageHandler("nv.world.request",(id,_)=>{if(IsServer&&peers.TryGetValue(id,out var peer)&&peer.snapshot.Allow(Time.realtimeSinceStartupAsDouble))Send("nv.world",id,World);});
-            messages.RegisterNamedMessageHandler("nv.world",(id,r)=>{if(IsServer||id!=0)return;var next=Read<WorldData>(r,262144);if(!WorldRules.Validate(next,out _))return;World=next;ReceivedWorlds++;View.ClearBlocks();View.Apply(World);WorldChanged?.Invoke();});
+            messages.RegisterNamedMessageHandler("nv.world",(id,r)=>{if(IsServer||id!=0)return;var next=Read<WorldData>(r,WorldStore.MaxFileBytes);if(!WorldRules.Validate(next,out _))return;World=next;ReceivedWorlds++;View.ClearBlocks();View.Apply(World);WorldChanged?.Invoke();});
             messages.RegisterNamedMessageHandler("nv.delta",(id,r)=>{if(IsServer||id!=0)return;var delta=Read<WorldDelta>(r,4096);if(!WorldRules.ApplyDelta(World,delta)){if(resync.Allow(Time.realtimeSinceStartupAsDouble))Send("nv.world.request",0,new Notice());return;}ReceivedDeltas++;View.ApplyDelta(delta);WorldChanged?.Invoke();});
             messages.RegisterNamedMessageHandler("nv.roster2",(id,r)=>{if(IsServer||id!=0)return;var roster=RosterCodec.Read(r);if(roster!=null)ApplyRoster(roster);});
             messages.RegisterNamedMessageHandler("nv.chat",(id,r)=>{if(IsServer||id!=0)return;var line=Read<ChatLine>(r,2048);if(line!=null)AddChat(line);});
@@ -187,9 +187,9 @@ namespace Lanvatix
         void AddPlayer(ulong id)
         {
             if(Avatars.ContainsKey(id))return;
-            int slot=Enumerable.Range(0,16).First(x=>!peers.Values.Any(p=>p.spawnSlot==x));
+            int slot=Enumerable.Range(0,RoomAdmission.Capacity).First(x=>!peers.Values.Any(p=>p.spawnSlot==x));
             peers[id]=new Peer{spawnSlot=slot};
-            var data=new PlayerData{id=id,name=id==LocalId?Clean(PlayerName,20,"Builder"):"Builder "+id,position=WorldView.Checkpoints[0]+RoomAdmission.SpawnOffset(slot),color=id==LocalId?AvatarColor:(int)(id%8)};
+            var data=new PlayerData{id=id,name=id==LocalId?Clean(PlayerName,20,"Builder"):"Builder "+id,position=WorldView.Checkpoints[0]+RoomAdmission.SpawnOffset(slot),color=id==LocalId?AvatarColor:(int)(id%WorldRules.ColorCount)};
             var go=new GameObject("Player "+id);go.transform.SetParent(transform);
             var avatar=go.AddComponent<AvatarView>();avatar.Initialize(View,data,true);Avatars.Add(id,avatar);
             Debug.Log("LANVATIX_PLAYER_JOIN id="+id);
@@ -205,12 +205,12 @@ namespace Lanvatix
 
         void ApplyRoster(Roster roster)
         {
-            if(roster.players==null||roster.players.Count>16)return;
+            if(roster.players==null||roster.players.Count>RoomAdmission.Capacity)return;
             ReceivedSnapshots++;
             var ids=new HashSet<ulong>();
             foreach(var p in roster.players)
             {
-                if(p==null||p.color<0||p.color>=8)continue;
+                if(p==null||p.color<0||p.color>=WorldRules.ColorCount)continue;
                 ids.Add(p.id);
                 if(!Avatars.TryGetValue(p.id,out var avatar)){var go=new GameObject("Player "+p.id);go.transform.SetParent(transform);avatar=go.AddComponent<AvatarView>();avatar.Initialize(View,p,false);Avatars.Add(p.id,avatar);}                
                 avatar.Receive(p);
@@ -271,7 +271,7 @@ namespace Lanvatix
             {
                 var target=World.blocks.Find(x=>x.id==command.id);
                 if(target==null){Tell(id,"This part was already removed.");return;}
-                if(Vector3.Distance(target.Position,avatar.transform.position)>12){Tell(id,"Move closer to delete this part.");return;}
+                if(Vector3.Distance(target.Position,avatar.transform.position)>WorldRules.Reach){Tell(id,"Move closer to delete this part.");return;}
                 World.blocks.Remove(target);
                 peer.undo.Push(new BuildCommand{action="restore",block=target.Copy()});
                 delta.removedId=target.id;
@@ -283,7 +283,7 @@ namespace Lanvatix
                 if(entry.action=="delete")
                 {
                     var block=World.blocks.Find(x=>x.id==entry.id);
-                    if(block!=null&&Vector3.Distance(block.Position,avatar.transform.position)>12){Tell(id,"Move closer to undo.");return;}
+                    if(block!=null&&Vector3.Distance(block.Position,avatar.transform.position)>WorldRules.Reach){Tell(id,"Move closer to undo.");return;}
                     if(block==null){peer.undo.Pop();Tell(id,"Part was already removed.");return;}
                     World.blocks.Remove(block);
                     delta.removedId=block.id;
@@ -431,7 +431,7 @@ namespace Lanvatix
             if(now>=nextSnapshot)
             {
                 nextSnapshot=now+1.0/15;
-                using var writer=new FastBufferWriter(1280,Unity.Collections.Allocator.Temp);
+                using var writer=new FastBufferWriter(RosterCodec.MaxBytes,Unity.Collections.Allocator.Temp);
                 RosterCodec.Write(writer,Avatars.Values.Select(x=>x.Data).ToList());
                 foreach(var id in manager.ConnectedClientsIds)if(id!=NetworkManager.ServerClientId)manager.CustomMessagingManager.SendNamedMessage("nv.roster2",id,writer,NetworkDelivery.UnreliableSequenced);
             }

@@ -64,7 +64,7 @@ public static class MessageCodec {
                 value = commandValue;
             } else if (typeof(T) == typeof(ProfileCommand)) {
                 var profile = new ProfileCommand { name = String(source, "name", 128), color = Integer(source, "color") };
-                if (profile.color < 0 || profile.color >= 8) return null;
+                if (profile.color < 0 || profile.color >= WorldRules.ColorCount) return null;
                 value = profile;
             } else if (typeof(T) == typeof(ChatLine)) {
                 var chat = new ChatLine { text = String(source, "text", 120) };
@@ -82,7 +82,7 @@ public static class MessageCodec {
                 };
                 if (delta.baseRevision < 0 || delta.baseRevision == int.MaxValue ||
                     delta.revision != delta.baseRevision + 1 || delta.nextId < 1 ||
-                    delta.nextId > 2147482879 || delta.removedId < 0) return null;
+                    delta.nextId > WorldRules.MaxNextId || delta.removedId < 0) return null;
                 if (delta.hasAdded) {
                     delta.added = Block((JObject)Require(source, "added", JTokenType.Object), true);
                     if (delta.removedId != 0 || !WorldRules.ValidBlock(delta.added) ||
