@@ -152,8 +152,7 @@ namespace Lanvatix
 
         T Read<T>(FastBufferReader reader,int max)where T:class
         {
-            var typed=MessageCodec.Read<T>(reader,max);
-            return typed;
+            return MessageCodec.Read<T>(reader,max);
         }
 
         void ServerMessage<T>(ulong id,FastBufferReader reader,Action<ulong,T> action)where T:class
@@ -302,7 +301,7 @@ namespace Lanvatix
             World.revision++;delta.revision=World.revision;delta.nextId=World.nextId;
             delta.hasAdded=delta.added!=null;
             dirty=true;View.ApplyDelta(delta);
-            if(measure)FullWorldEquivalentBytes+=(JsonUtility.ToJson(World).Length*2L+4)*Enumerable.Count(manager.ConnectedClientsIds,x=>x!=0);
+            if(measure)FullWorldEquivalentBytes+=(JsonUtility.ToJson(World).Length*2L+4)*manager.ConnectedClientsIds.Count(x=>x!=0);
             Broadcast("nv.delta",delta);WorldChanged?.Invoke();
             Tell(id,"World updated · "+World.blocks.Count+" parts");
         }
@@ -346,8 +345,7 @@ namespace Lanvatix
         {
             if(string.IsNullOrWhiteSpace(value))return fallback;
             var builder=new System.Text.StringBuilder();
-            var trimmed=value.Trim();
-            foreach(var c in trimmed)
+            foreach(var c in value.Trim())
             {
                 if(char.IsControl(c)||c=='<'||c=='>')continue;
                 if(builder.Length>=max)break;
@@ -368,8 +366,8 @@ namespace Lanvatix
             if(!IsServer)return false;
             try
             {
-                var loaded=WorldStore.LoadRecovering(SavePath,World.template,out var recovered);
-                World=loaded;View.ClearBlocks();View.Apply(World);
+                World=WorldStore.LoadRecovering(SavePath,World.template,out var recovered);
+                View.ClearBlocks();View.Apply(World);
                 foreach(var peer in peers.Values)peer.undo.Clear();
                 foreach(var avatar in Avatars.Values)Respawn(avatar);
                 dirty=false;

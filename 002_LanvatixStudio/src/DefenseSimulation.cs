@@ -72,7 +72,7 @@ namespace Lanvatix.Studio
             var actor = State.players.Find(p=>p.id==id);
             if(input.firePress>actor.lastFirePress){actor.lastFirePress=input.firePress;firePulses.Add(id);}
             if(input.reloadPress>actor.lastReloadPress){actor.lastReloadPress=input.reloadPress;reloadPulses.Add(id);}
-            if(!string.IsNullOrEmpty(input.action)){DefenseActor ac=State.players.Find(p=>p.id==id);int command=input.commandSequence>0?input.commandSequence:input.sequence;if(command>ac.lastCommand){ac.lastCommand=command;Command(id,input.action,input.item,input.point);}}
+            if(!string.IsNullOrEmpty(input.action)){int command=input.commandSequence>0?input.commandSequence:input.sequence;if(command>actor.lastCommand){actor.lastCommand=command;Command(id,input.action,input.item,input.point);}}
             if (input.fire && (!controls.TryGetValue(id, out DefenseInput previous) || !previous.fire)) firePulses.Add(id);
             input.action=""; controls[id] = input;
         }

@@ -227,7 +227,7 @@ namespace Lanvatix.Studio
             stopped = true;
             lifetime.Cancel();
             socket?.Abort();
-            try { await StudioServices.Request(endpoint + "/v1/rooms/" + room + "/leave", "POST", token, Encoding.UTF8.GetBytes("{}"), "application/json", 4 * 1024 * 1024, 3, null, 0); }
+            try { await StudioServices.Request(endpoint + "/v1/rooms/" + room + "/leave", "POST", token, Encoding.UTF8.GetBytes("{}"), timeout: 3); }
             catch { }
         }
 
@@ -255,7 +255,7 @@ namespace Lanvatix.Studio
                 await app.RefreshHub();
                 if (host)
                 {
-                    var payload = await StudioServices.Request(app.HubEndpoint + "/v1/maps", "GET", null, null, "application/json", 4 * 1024 * 1024, 90, null, 0);
+                    var payload = await StudioServices.Request(app.HubEndpoint + "/v1/maps", "GET", null);
                     var document = JObject.Parse(Encoding.UTF8.GetString(payload));
                     map = (string)document["maps"].First(m => (string)m["name"] == "星港守夜")["id"];
                     var joinStarted = Time.realtimeSinceStartup;

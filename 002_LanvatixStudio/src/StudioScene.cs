@@ -94,7 +94,7 @@ namespace Lanvatix.Studio
             }catch(Exception ex){
                 models.Remove(e.asset);
                 if(go!=null&&CurrentVisual(e.id,content)){
-                    var primitive=GameObject.CreatePrimitive(PrimitiveType.Cube);primitive.transform.SetParent(content.transform,false);var collider=primitive.GetComponent<Collider>();collider.enabled=false;Destroy(collider.GetComponent<Collider>());primitive.GetComponent<Renderer>().sharedMaterial=Material(new Color(0.95f,0.3f,0.5f));AddCollider(e,go,content);
+                    var primitive=GameObject.CreatePrimitive(PrimitiveType.Cube);primitive.transform.SetParent(content.transform,false);var collider=primitive.GetComponent<Collider>();collider.enabled=false;Destroy(collider);primitive.GetComponent<Renderer>().sharedMaterial=Material(new Color(0.95f,0.3f,0.5f));AddCollider(e,go,content);
                     if(app!=null)app.Notify("Asset error: "+ex.Message);
                 }
             }finally{Loading--;}
