@@ -88,7 +88,7 @@ namespace Lanvatix
                 requestReadRetries=requestReadRetries};
         }
         void Write(string path,Response value){File.WriteAllText(path+".tmp",JsonUtility.ToJson(value,true));File.Move(path+".tmp",path,true);}
-        System.Collections.IEnumerator Start()
+        IEnumerator Start()
         {
             session=GameApp.Instance.Session;
             output=GameApp.Arg("--report",Path.Combine(Application.persistentDataPath,"collaboration"));

@@ -27,8 +27,8 @@ public sealed class ObbyProbe : MonoBehaviour {
     IEnumerator Start() {
         session = GameApp.Instance.Session;
         started = Time.realtimeSinceStartup;
-        output = GameApp.Arg("--report", System.IO.Path.Combine(Application.persistentDataPath, "obby.json"));
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(output)));
+        output = GameApp.Arg("--report", Path.Combine(Application.persistentDataPath, "obby.json"));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output)));
         float deadline = Time.realtimeSinceStartup + 25;
         while (!session.Connected || session.LocalAvatar == null || (!session.IsServer && session.ReceivedWorlds == 0)) {
             if (Time.realtimeSinceStartup > deadline) { Finish(false, "Join timeout"); yield break; }

@@ -17,7 +17,7 @@ public static class WorldStore {
   public static WorldData Load(string path){
    if(new FileInfo(path).Length>MaxFileBytes)throw new InvalidDataException("World file is too large.");
    try{using(var text=new StringReader(File.ReadAllText(path,new UTF8Encoding(false,true))))using(var json=new JsonTextReader(text){MaxDepth=16,DateParseHandling=DateParseHandling.None}){JObject root=JObject.Load(json,new JsonLoadSettings{DuplicatePropertyNameHandling=DuplicatePropertyNameHandling.Error});if(json.Read())throw new InvalidDataException("Unexpected content after world object.");return FromObject(root);}}
-   catch(Exception e) when(e is JsonException||e is OverflowException||e is System.Text.DecoderFallbackException){throw new InvalidDataException("World JSON is malformed or has invalid values.",e);}
+   catch(Exception e) when(e is JsonException||e is OverflowException||e is DecoderFallbackException){throw new InvalidDataException("World JSON is malformed or has invalid values.",e);}
   }
   internal static WorldData FromObject(JObject root){
    var blocks=(JArray)Require(root,"blocks",JTokenType.Array);

@@ -47,7 +47,7 @@ namespace Lanvatix.Studio
         public static bool Compare(float a, string op, float b) { return op == ">=" ? a >= b : op == "<=" ? a <= b : op == ">" ? a > b : op == "<" ? a < b : Mathf.Abs(a - b) < .001F; }
         public static void Validate(DefenseConfig config)
         {
-            void Ids(System.Collections.Generic.IEnumerable<string> values) { var list = values.ToList(); if (list.Any(s => string.IsNullOrWhiteSpace(s) || s.Length > 40 || s.Any(c => !char.IsLetterOrDigit(c) && c != '_')) || list.Count != list.Distinct().Count()) throw new InvalidDataException("同类系统 ID 必须唯一，仅字母、数字和下划线。"); }
+            void Ids(IEnumerable<string> values) { var list = values.ToList(); if (list.Any(s => string.IsNullOrWhiteSpace(s) || s.Length > 40 || s.Any(c => !char.IsLetterOrDigit(c) && c != '_')) || list.Count != list.Distinct().Count()) throw new InvalidDataException("同类系统 ID 必须唯一，仅字母、数字和下划线。"); }
             if (config.currencies == null || config.stats == null || config.rules == null || config.objectives == null || config.currencies.Count < 1 || config.currencies.Count > 12 || config.stats.Count > 64 || config.rules.Count > 100) throw new InvalidDataException("资源、数值或规则数量超出限制。");
             if (config.currencies.Any(c => c == null) || config.stats.Any(s => s == null) || config.rules.Any(r => r == null)) throw new InvalidDataException("资源、数值与事件记录不可为空。");
             Ids(config.currencies.Select(c => c.id)); Ids(config.stats.Select(c => c.id)); Ids(config.rules.Select(c => c.id));

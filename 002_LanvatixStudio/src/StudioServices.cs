@@ -18,7 +18,7 @@ namespace Lanvatix.Studio
         public string endpoint="http://127.0.0.1:17880";
         public string token="";
         public string lastProject="";
-        public System.Collections.Generic.List<string>recentProjects=new System.Collections.Generic.List<string>();
+        public List<string>recentProjects=new List<string>();
     }
     [Serializable]
     public sealed class StudioAsset
@@ -39,12 +39,12 @@ namespace Lanvatix.Studio
         public static string AssetsPath { get { return Path.Combine(DataPath, "assets"); } }
         public static string ProjectsPath { get { return Path.Combine(DataPath, "projects"); } }
         public StudioSettings Settings = new StudioSettings();
-        public readonly System.Collections.Generic.List<StudioAsset> Assets = new System.Collections.Generic.List<StudioAsset>();
-        public readonly System.Collections.Generic.List<StudioAsset> Icons = new System.Collections.Generic.List<StudioAsset>();
-        public readonly System.Collections.Generic.List<StudioMeshyTask> Tasks = new System.Collections.Generic.List<StudioMeshyTask>();
-        public System.Collections.Generic.List<JObject> CloudProjects = new System.Collections.Generic.List<JObject>();
-        public System.Collections.Generic.List<JObject> Revisions = new System.Collections.Generic.List<JObject>();
-        public readonly System.Collections.Generic.Dictionary<string, int> CloudVersions = new System.Collections.Generic.Dictionary<string, int>();
+        public readonly List<StudioAsset> Assets = new List<StudioAsset>();
+        public readonly List<StudioAsset> Icons = new List<StudioAsset>();
+        public readonly List<StudioMeshyTask> Tasks = new List<StudioMeshyTask>();
+        public List<JObject> CloudProjects = new List<JObject>();
+        public List<JObject> Revisions = new List<JObject>();
+        public readonly Dictionary<string, int> CloudVersions = new Dictionary<string, int>();
         public string MeshyKey = "";
         public string Status = "Local workspace ready";
         readonly StudioApp app;
@@ -71,7 +71,7 @@ namespace Lanvatix.Studio
             });
             Load(() =>
             {
-                MeshyKey = System.Environment.GetEnvironmentVariable("MESHY_API_KEY") ?? "";
+                MeshyKey = Environment.GetEnvironmentVariable("MESHY_API_KEY") ?? "";
                 if (string.IsNullOrEmpty(MeshyKey)) MeshyKey = ReadSecret();
             });
         }
@@ -118,11 +118,11 @@ namespace Lanvatix.Studio
             if (!File.Exists(path)) return "";
             var hex = File.ReadAllText(path).Trim(); var raw = new byte[hex.Length / 2];
             for (var i = 0; i < raw.Length; i++) raw[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-            return System.Text.Encoding.Unicode.GetString(WindowsCredential.Unprotect(raw));
+            return Encoding.Unicode.GetString(WindowsCredential.Unprotect(raw));
         }
         static void WriteSecret(string secret)
         {
-            var protectedData = WindowsCredential.Protect(System.Text.Encoding.Unicode.GetBytes(secret));
+            var protectedData = WindowsCredential.Protect(Encoding.Unicode.GetBytes(secret));
             StudioDocument.AtomicWrite(Path.Combine(DataPath, "meshy.dpapi"), string.Concat(protectedData.Select(b => b.ToString("x2"))));
         }
         public static void ValidateEndpoint(string endpoint)
@@ -162,9 +162,9 @@ namespace Lanvatix.Studio
         {
             RequireCloudStorage();
             ValidateEndpoint(Settings.endpoint);
-            var bytes = body == null ? null : System.Text.Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
+            var bytes = body == null ? null : Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
             var response = await Request(Settings.endpoint.TrimEnd('/') + "/v1/" + path, method, Settings.token, bytes);
-            return JObject.Parse(System.Text.Encoding.UTF8.GetString(response));
+            return JObject.Parse(Encoding.UTF8.GetString(response));
         }
 
         public async Task RefreshCloud()
@@ -238,8 +238,8 @@ namespace Lanvatix.Studio
                 body = new JObject { ["mode"] = "refine", ["preview_task_id"] = previewId, ["enable_pbr"] = true, ["target_formats"] = new JArray("glb") };
             else
                 body = new JObject { ["mode"] = "preview", ["prompt"] = prompt, ["ai_model"] = "meshy-6", ["topology"] = "triangle", ["target_polycount"] = 2500, ["should_remesh"] = true, ["moderation"] = true, ["target_formats"] = new JArray("glb") };
-            var result = await Request(MeshyEndpoint, "POST", MeshyKey, System.Text.Encoding.UTF8.GetBytes(body.ToString()));
-            var response = JObject.Parse(System.Text.Encoding.UTF8.GetString(result));
+            var result = await Request(MeshyEndpoint, "POST", MeshyKey, Encoding.UTF8.GetBytes(body.ToString()));
+            var response = JObject.Parse(Encoding.UTF8.GetString(result));
             Tasks.Insert(0, new StudioMeshyTask { id = (string)response["result"], name = name, prompt = prompt, mode = previewId == null ? "preview" : "refine" });
             SaveTasks(); Status = "Meshy task submitted";
         }
@@ -248,7 +248,7 @@ namespace Lanvatix.Studio
         {
             if (string.IsNullOrWhiteSpace(task.id) || task.id.Length > 100 || task.id.Any(c => !char.IsLetterOrDigit(c) && c != '-')) throw new ArgumentException("Invalid Meshy task ID.");
             var result = await Request(MeshyEndpoint + "/" + task.id, "GET", MeshyKey);
-            var response = JObject.Parse(System.Text.Encoding.UTF8.GetString(result));
+            var response = JObject.Parse(Encoding.UTF8.GetString(result));
             ApplyMeshyStatus(task, response); SaveTasks();
             Status = task.name + " · " + task.status + " " + task.progress + "%";
             if (download && task.status == "SUCCEEDED")
@@ -287,7 +287,7 @@ namespace Lanvatix.Studio
             return hash;
         }
 
-        public static System.Collections.Generic.IEnumerable<string> ProjectAssets(StudioProject p) { return p.entities.Where(e => e.kind == "Model").Select(e => e.asset).Concat(p.defense != null && p.defense.enabled ? p.defense.Assets() : System.Linq.Enumerable.Empty<string>()).Distinct(); }
+        public static IEnumerable<string> ProjectAssets(StudioProject p) { return p.entities.Where(e => e.kind == "Model").Select(e => e.asset).Concat(p.defense != null && p.defense.enabled ? p.defense.Assets() : Enumerable.Empty<string>()).Distinct(); }
 
         public string ImportBytes(byte[] bytes, string name, string provider, string taskId, string prompt)
         {
@@ -317,7 +317,7 @@ namespace Lanvatix.Studio
             public LimitedDownload(int max) : base(new byte[65536]) { limit = max; }
             protected override bool ReceiveData(byte[] data, int length) { if (data == null || stream.Length + length > limit) return false; stream.Write(data, 0, length); return true; }
             protected override byte[] GetData() { return stream.ToArray(); }
-            protected override string GetText() { return System.Text.Encoding.UTF8.GetString(stream.ToArray()); }
+            protected override string GetText() { return Encoding.UTF8.GetString(stream.ToArray()); }
         }
     }
 }
