@@ -56,9 +56,9 @@ namespace Lanvatix.Studio
         {
             var old = State.players.Find(p => p.id == id); if (old != null) return old;
             if (State.players.Count >= 4) throw new InvalidOperationException("房间已满（4 人）。");
-            DefenseWeapon weapon = Config.weapons[0]; DefenseActor p2 = new DefenseActor { id = id, type = "player", spec = weapon.id, name = name,
+            DefenseWeapon weapon = Config.weapons[0]; DefenseActor player = new DefenseActor { id = id, type = "player", spec = weapon.id, name = name,
                 position = playerSpawn + Vector3.right * State.players.Count, hp = Config.playerHealth, maxHp = Config.playerHealth, ammo = weapon.magazine };
-            State.players.Add(p2); return p2;
+            State.players.Add(player); return player;
         }
         public void Leave(string id) { State.players.RemoveAll(p => p.id == id); controls.Remove(id); sequences.Remove(id); firePulses.Remove(id); reloadPulses.Remove(id); }
         public void ClearInput(string id) { controls.Remove(id); firePulses.Remove(id); reloadPulses.Remove(id); }
@@ -250,7 +250,7 @@ namespace Lanvatix.Studio
             {
                 var enemy = Config.enemies.Find(v => v.id == target.spec); Grant(enemy.rewardResource, enemy.reward); State.xp += enemy.xp; State.kills++; source.kills++;
                 Event("kill", "+" + enemy.reward, target.position, target.position, enemy.id);
-                while (State.xp >= State.level * 90) { State.xp -= State.level * 90; State.level++; Grant(Config.currencies[0].id, 20); foreach (DefenseActor p2 in State.players) { p2.maxHp += 12; if (p2.hp > 0) p2.hp = Mathf.Min(p2.maxHp, p2.hp + 40); } Event("level", "等级提升 Lv." + State.level, State.core, State.core); }
+                while (State.xp >= State.level * 90) { State.xp -= State.level * 90; State.level++; Grant(Config.currencies[0].id, 20); foreach (DefenseActor player in State.players) { player.maxHp += 12; if (player.hp > 0) player.hp = Mathf.Min(player.maxHp, player.hp + 40); } Event("level", "等级提升 Lv." + State.level, State.core, State.core); }
             }
         }
         Vector3 Navigate(DefenseActor e, Vector3 target)

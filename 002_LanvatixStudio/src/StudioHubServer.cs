@@ -219,7 +219,7 @@ namespace Lanvatix.Studio
             try
             {
                 string path = context.Request.Url.AbsolutePath;
-                string[] p = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] segments = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                 string method = context.Request.HttpMethod;
                 var body = work.body.Length > 0 && !path.StartsWith("/v1/assets/") ? JObject.Parse(Encoding.UTF8.GetString(work.body)) : new JObject();
 
@@ -233,9 +233,9 @@ namespace Lanvatix.Studio
                     return;
                 }
 
-                if (p.Length == 3 && p[0] == "v1" && p[1] == "assets")
+                if (segments.Length == 3 && segments[0] == "v1" && segments[1] == "assets")
                 {
-                    string asset = p[2];
+                    string asset = segments[2];
                     if (!StudioDocument.SafeAsset(asset) && !DefenseConfig.SafeIcon(asset)) throw new IOException("Invalid asset ID");
                     string file = Path.Combine(data, "assets", asset);
                     if (method == "GET")
@@ -266,12 +266,12 @@ namespace Lanvatix.Studio
                     Reply(context, 200, new JObject { ["maps"] = maps });
                     return;
                 }
-                if (p.Length >= 3 && p[1] == "maps")
+                if (segments.Length >= 3 && segments[1] == "maps")
                 {
-                    string id = p[2];
+                    string id = segments[2];
                     if (!StudioDocument.SafeId(id)) throw new IOException("Invalid map ID");
                     string latest = Path.Combine(data, "maps", id + "-latest.json");
-                    if (method == "POST" && p.Length == 3)
+                    if (method == "POST" && segments.Length == 3)
                     {
                         RequirePublisher(context);
                         var project = StudioDocument.Decode(body["project"].ToString());
@@ -290,7 +290,7 @@ namespace Lanvatix.Studio
                     }
                     if (method != "GET") throw new IOException("Method not supported");
                     if (!File.Exists(latest)) { Reply(context, 404, new JObject { ["error"] = "Map not found" }); return; }
-                    int selected = p.Length > 3 ? int.Parse(p[3]) : (int)JObject.Parse(File.ReadAllText(latest))["revision"];
+                    int selected = segments.Length > 3 ? int.Parse(segments[3]) : (int)JObject.Parse(File.ReadAllText(latest))["revision"];
                     ReplyBytes(context, 200, File.ReadAllBytes(Path.Combine(data, "maps", id + "-" + selected + ".nvscene")), "application/json");
                     return;
                 }
@@ -317,23 +317,23 @@ namespace Lanvatix.Studio
                     Join(context, created, (string)body["name"]);
                     return;
                 }
-                if (p.Length == 4 && p[1] == "rooms" && rooms.TryGetValue(p[2], out var room))
+                if (segments.Length == 4 && segments[1] == "rooms" && rooms.TryGetValue(segments[2], out var room))
                 {
                     if (method != "POST") throw new IOException("Method not supported");
-                    if (p[3] == "join") { Join(context, room, (string)body["name"]); return; }
+                    if (segments[3] == "join") { Join(context, room, (string)body["name"]); return; }
                     string bearer = context.Request.Headers["Authorization"] ?? "";
                     var session = room.sessions.Find(s => bearer == "Bearer " + s.token);
                     if (session == null) { Reply(context, 401, new JObject { ["error"] = "Room session required" }); return; }
                     session.seen = clock;
-                    if (p[3] == "leave") { room.sim.Leave(session.id); room.sessions.Remove(session); Reply(context, 200, new JObject { ["ok"] = true }); return; }
-                    if (p[3] == "input")
+                    if (segments[3] == "leave") { room.sim.Leave(session.id); room.sessions.Remove(session); Reply(context, 200, new JObject { ["ok"] = true }); return; }
+                    if (segments[3] == "input")
                     {
                         var input = JsonUtility.FromJson<DefenseInput>(body.ToString());
                         room.sim.Input(session.id, input);
                         ReplyBytes(context, 200, Snapshot(room.sim.State, input.lastEvent), "application/json");
                         return;
                     }
-                    if (p[3] == "state") { ReplyBytes(context, 200, Encoding.UTF8.GetBytes(JsonUtility.ToJson(room.sim.State)), "application/json"); return; }
+                    if (segments[3] == "state") { ReplyBytes(context, 200, Encoding.UTF8.GetBytes(JsonUtility.ToJson(room.sim.State)), "application/json"); return; }
                 }
                 Reply(context, 404, new JObject { ["error"] = "Route not found" });
             }
