@@ -13,7 +13,7 @@ namespace Lanvatix
         string address = "203.0.113.10";
         string port = GameSession.DefaultPort.ToString();
         string message = "";
-        string name;
+        string displayName;
         int template;
         int tab;
         bool showPlayers;
@@ -35,7 +35,7 @@ namespace Lanvatix
         float Width => Screen.width / scale; float Height => Screen.height / scale;
         public void Initialize(GameApp game)
         {
-            app = game; session = app.Session; name = session.PlayerName;
+            app = game; session = app.Session; displayName = session.PlayerName;
             partIcons = new Texture2D[WorldRules.KindCount];
             for (int i = 0; i < partIcons.Length; i++) partIcons[i] = Resources.Load<Texture2D>("Icons/part_" + i);
         }
@@ -85,9 +85,9 @@ namespace Lanvatix
             float w = side - 80; for (int i = 0; i < 3; i++) if (Button(new Rect(40 + i * w / 3, 295, w / 3 - 7, 39), new[] { "PLAY", "CREATE", "AVATAR" }[i], tab == i)) tab = i;
             if (tab == 2)
             {
-                Text(40, 365, w, 28, "Make it yours", 24, white, true); Text(40, 410, w, 24, "DISPLAY NAME", 11, muted, true); name = Field(new Rect(40, 440, w, 46), name, 20, "profileName");
-                Text(40, 515, w, 26, "YOUR COLOR", 11, muted, true); for (int i = 0; i < WorldRules.ColorCount; i++) { Rect r = new Rect(40 + i * (w / WorldRules.ColorCount), 551, w / WorldRules.ColorCount - 8, 48); Fill(r, WorldView.Palette[i]); if (i == session.AvatarColor) Text(r.x + 12, r.y + 12, 28, 30, "+", 22, ink, true); if (GUI.Button(r, "", GUIStyle.none)) session.UpdateProfile(name, i); }
-                if (Button(new Rect(40, 632, w, 48), "SAVE AVATAR", true)) session.UpdateProfile(name, session.AvatarColor);
+                Text(40, 365, w, 28, "Make it yours", 24, white, true); Text(40, 410, w, 24, "DISPLAY NAME", 11, muted, true); displayName = Field(new Rect(40, 440, w, 46), displayName, 20, "profileName");
+                Text(40, 515, w, 26, "YOUR COLOR", 11, muted, true); for (int i = 0; i < WorldRules.ColorCount; i++) { Rect r = new Rect(40 + i * (w / WorldRules.ColorCount), 551, w / WorldRules.ColorCount - 8, 48); Fill(r, WorldView.Palette[i]); if (i == session.AvatarColor) Text(r.x + 12, r.y + 12, 28, 30, "+", 22, ink, true); if (GUI.Button(r, "", GUIStyle.none)) session.UpdateProfile(displayName, i); }
+                if (Button(new Rect(40, 632, w, 48), "SAVE AVATAR", true)) session.UpdateProfile(displayName, session.AvatarColor);
             }
             else if (tab == 1)
             {
@@ -96,9 +96,9 @@ namespace Lanvatix
             }
             else
             {
-                Text(40, 355, w, 29, "Join a shared world", 23, white, true); Text(40, 397, w, 22, "DISPLAY NAME", 11, muted, true); name = Field(new Rect(40, 426, w, 43), name, 20, "name");
+                Text(40, 355, w, 29, "Join a shared world", 23, white, true); Text(40, 397, w, 22, "DISPLAY NAME", 11, muted, true); displayName = Field(new Rect(40, 426, w, 43), displayName, 20, "name");
                 Text(40, 490, w - 110, 22, "SERVER ADDRESS", 11, muted, true); Text(side - 134, 490, 94, 22, "UDP PORT", 11, muted, true); address = Field(new Rect(40, 519, w - 110, 43), address, 253, "address"); port = Field(new Rect(side - 134, 519, 94, 43), port, 5, "port");
-                if (Button(new Rect(40, 584, w, 48), session.Active ? "CONNECTING..." : "JOIN WORLD", true) && !session.Active) { session.UpdateProfile(name, session.AvatarColor); if (ushort.TryParse(port, out var parsed) && parsed > 0) session.Join(address, parsed); }
+                if (Button(new Rect(40, 584, w, 48), session.Active ? "CONNECTING..." : "JOIN WORLD", true) && !session.Active) { session.UpdateProfile(displayName, session.AvatarColor); if (ushort.TryParse(port, out var parsed) && parsed > 0) session.Join(address, parsed); }
                 Text(40, 652, w, 26, "OR START SOMETHING NEW", 11, muted, true); if (Button(new Rect(40, 693, w, 46), "HOST ON THIS COMPUTER")) StartHost();
             }
             if (session.Active && !session.Connected && Button(new Rect(40, Height - 98, 160, 32), "CANCEL CONNECTION")) session.Leave();
@@ -107,7 +107,7 @@ namespace Lanvatix
 
         void StartHost()
         {
-            session.UpdateProfile(name, session.AvatarColor);
+            session.UpdateProfile(displayName, session.AvatarColor);
             if (ushort.TryParse(port, out var value) && value > 0)
             {
                 session.Host(template, value, false);
