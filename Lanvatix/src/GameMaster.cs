@@ -229,7 +229,7 @@ namespace Lanvatix
         IEnumerator Capacity()
         {
             if(session.World.blocks.Count!=WorldRules.MaxBlocks){Finish(false,"Expected a full 768-part world");yield break;}
-            int revision=session.World.revision,allocator=session.World.nextId;string contents=Contents();
+            int revision=session.World.revision,nextId=session.World.nextId;string contents=Contents();
             var placement=new BuildCommand{action="place",block=new BlockData{x=4,z=-12,y=0,kind=11,color=2}};
             session.SubmitBuild(placement);yield return new WaitForSeconds(1);
             if(session.World.revision!=revision||session.World.blocks.Count!=WorldRules.MaxBlocks||!session.Status.Contains("limit")){Finish(false,"Full-world placement was not explicitly rejected");yield break;}
@@ -240,7 +240,7 @@ namespace Lanvatix
             if(session.World.revision!=revision+2||session.World.blocks.Count!=WorldRules.MaxBlocks){Finish(false,"Freed capacity could not be reused");yield break;}
             session.SubmitBuild(new BuildCommand{action="undo"});yield return AwaitRevision(revision+2);
             session.SubmitBuild(new BuildCommand{action="undo"});yield return AwaitRevision(revision+3);
-            bool ok=session.World.revision==revision+4&&session.World.nextId==allocator+1&&session.World.blocks.Count==WorldRules.MaxBlocks&&Contents()==contents;
+            bool ok=session.World.revision==revision+4&&session.World.nextId==nextId+1&&session.World.blocks.Count==WorldRules.MaxBlocks&&Contents()==contents;
             Finish(ok,"Rejected part 769; delete/place/two undos restored all 768 original parts");
         }
         IEnumerator Reconnect()

@@ -256,7 +256,7 @@ namespace Lanvatix
             if(World.template==1||(id!=0&&!World.guestsCanBuild)){Tell(id,"Building is disabled in this room.");return;}
             var avatar=Avatars[id];
             var delta=new WorldDelta{baseRevision=World.revision};
-            if(!WorldRules.CanCommit(World,command.action=="place",out var capacity)){Tell(id,capacity);return;}
+            if(!WorldRules.CanCommit(World,command.action=="place",out var limit)){Tell(id,limit);return;}
             if(command.action=="place")
             {
                 var block=command.block;
