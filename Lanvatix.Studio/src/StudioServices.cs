@@ -61,9 +61,8 @@ namespace Lanvatix.Studio
                 var path = Path.Combine(DataPath, "settings.json");
                 if (File.Exists(path)) Settings = JsonUtility.FromJson<StudioSettings>(File.ReadAllText(path));
             });
-            Load(() => { if (File.Exists(Path.Combine(DataPath, "library.json"))) Assets.AddRange(JsonConvert.DeserializeObject<List<StudioAsset>>(File.ReadAllText(Path.Combine(DataPath, "library.json")))); });
-            Load(() => { if (File.Exists(Path.Combine(DataPath, "icons.json"))) Icons.AddRange(JsonConvert.DeserializeObject<List<StudioAsset>>(File.ReadAllText(Path.Combine(DataPath, "icons.json")))); });
-            Load(() => { if (File.Exists(Path.Combine(DataPath, "meshy-tasks.json"))) Tasks.AddRange(JsonConvert.DeserializeObject<List<StudioMeshyTask>>(File.ReadAllText(Path.Combine(DataPath, "meshy-tasks.json")))); });
+            void LoadList<T>(List<T> list, string file) { Load(() => { var path = Path.Combine(DataPath, file); if (File.Exists(path)) list.AddRange(JsonConvert.DeserializeObject<List<T>>(File.ReadAllText(path))); }); }
+            LoadList(Assets, "library.json"); LoadList(Icons, "icons.json"); LoadList(Tasks, "meshy-tasks.json");
             Load(() =>
             {
                 if (File.Exists(Path.Combine(DataPath, "cloud-versions.json")))
